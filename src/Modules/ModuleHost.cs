@@ -1,0 +1,44 @@
+using Multibonk.Net;
+using Multibonk.Modules.Session;
+using System.Collections.Generic;
+
+namespace Multibonk.Modules;
+
+/// <summary>
+/// One feature unit. A module owns its handlers, hooks and per-session state;
+/// the host owns order, lifecycle and fail-stop installation.
+/// </summary>
+public interface IModule
+{
+    void Install(PacketRegistry registry);
+    void OnSessionStart(bool isHost);
+    void OnSessionEnd();
+    /// <summary>
+    /// Default no-op, so modules without per-frame work need not implement it.
+    /// </summary>
+    void Tick() { }
+}
+
+internal static class ModuleInstallation
+{
+    /// <summary>
+    /// Modules install in enumeration order. The first one that throws disables the registry and
+    /// aborts, so later modules are never installed.
+    /// </summary>
+    internal static void InstallAll(IEnumerable<IModule> modules, PacketRegistry registry)
+    {
+        foreach (var module in modules)
+        {
+            try { module.Install(registry); }
+            catch (System.Exception exception)
+            {
+                // Handlers are registered per packet. Never leave a partial
+                // installation able to mutate the read loop after this throws.
+                registry.Disable();
+                throw new System.InvalidOperationException(
+                    $"ModuleHost: {module.GetType().Name}.Install failed; mod composition aborted.",
+                    exception);
+            }
+        }
+    }
+}
