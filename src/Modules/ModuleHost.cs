@@ -42,3 +42,31 @@ internal static class ModuleInstallation
         }
     }
 }
+
+/// <summary>
+/// Holds the modules under the names their callers use, in install order, and forwards the
+/// session lifecycle and the frame tick to each.
+/// </summary>
+public static class ModuleHost
+{
+    private static readonly List<IModule> Modules = new List<IModule>();
+
+    internal static void Initialize()
+    {
+        ModuleInstallation.InstallAll(Modules, Net.Net.Handlers);
+        Net.Net.OnSessionStarted += isHost => { foreach (var module in Modules) module.OnSessionStart(isHost); };
+        Net.Net.OnSessionEnded += () => { foreach (var module in Modules) module.OnSessionEnd(); };
+        Log.Info($"ModuleHost: {Modules.Count} modules installed.");
+    }
+
+    private static T Add<T>(T module) where T : IModule
+    {
+        Modules.Add(module);
+        return module;
+    }
+
+    internal static void Tick()
+    {
+        foreach (var module in Modules) module.Tick();
+    }
+}

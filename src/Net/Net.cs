@@ -1,8 +1,5 @@
 using Il2CppInterop.Runtime.Injection;
-using Multibonk.Integration;
 using MelonLoader.Utils;
-using Multibonk.Persistence;
-using Multibonk.UI;
 using System;
 using System.Collections.Concurrent;
 using System.Linq;

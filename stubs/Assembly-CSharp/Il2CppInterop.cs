@@ -1,0 +1,25 @@
+// Stand-in for Il2CppInterop: the managed wrapper base of every game object and the namespaces the mod imports.
+using System;
+using System.Threading;
+
+namespace Il2CppInterop.Runtime.InteropTypes
+{
+    /// <summary>Wrapper of a native object: a unique non-zero pointer and checked casts.</summary>
+    public class Il2CppObjectBase
+    {
+        private static long _nextPointer;
+
+        public IntPtr Pointer { get; } = new IntPtr(Interlocked.Increment(ref _nextPointer));
+
+        public T TryCast<T>() where T : Il2CppObjectBase => this as T;
+
+        public T Cast<T>() where T : Il2CppObjectBase
+            => this as T ?? throw new InvalidCastException($"{GetType().Name} is not a {typeof(T).Name}.");
+    }
+}
+
+namespace Il2CppInterop.Runtime.Injection
+{
+    /// <summary>Registers managed types with the native runtime; the mod imports the namespace only.</summary>
+    public static class ClassInjector { }
+}

@@ -1,0 +1,45 @@
+using System;
+using HarmonyLib;
+using Multibonk.Net;
+
+namespace Multibonk.Tests;
+
+/// <summary>
+/// The game world with the mod loaded into it once per test process, as the game executable does:
+/// the world is built, the mod's patches applied and the mod initialised.
+/// </summary>
+internal static class TestGame
+{
+    private static readonly Lazy<Mod> Loaded = new(() =>
+    {
+        StandIn.World.Build();
+        var mod = new Mod();
+        new Harmony("Multibonk").PatchAll(typeof(Mod).Assembly);
+        mod.OnInitializeMelon();
+        return mod;
+    });
+
+    public static Mod Mod => Loaded.Value;
+
+    /// <summary>Runs game frames until the condition holds.</summary>
+    public static void FramesUntil(Func<bool> done)
+    {
+        var mod = Mod;
+        Pump.Until(() =>
+        {
+            StandIn.Engine.Update(1f / 30f);
+            mod.OnUpdate();
+            StandIn.Engine.LateUpdate();
+            mod.OnLateUpdate();
+            return done();
+        });
+    }
+
+    /// <summary>Ends any session and lets its end reach the modules.</summary>
+    public static void Reset()
+    {
+        Net.Net.StopAll();
+        FramesUntil(() => true);
+        MainThread.Drain();
+    }
+}
