@@ -35,11 +35,7 @@ public sealed class Mod : MelonMod
     /// <summary>Hosts on the configured port on the next frame.</summary>
     public static void RequestHost() => MainThread.Enqueue(() =>
     {
-        try
-        {
-            Net.Net.StartHost(HostConfiguration.Current.Port);
-            Log.Info($"Hosting on port {HostConfiguration.Current.Port}.");
-        }
+        try { Net.Net.StartHost(HostConfiguration.Current.Port); }
         catch (Exception e) { Log.Error($"Could not host on port {HostConfiguration.Current.Port}: {e.Message}"); }
     });
 
@@ -63,4 +59,7 @@ public sealed class Mod : MelonMod
     }
 
     public static void RequestDisconnect() => MainThread.Enqueue(Net.Net.StopAll);
+
+    /// <summary>Host: starts the run for every peer with a new seed.</summary>
+    public static void RequestStartGame() => MainThread.Enqueue(() => ModuleHost.Session.SendStartGameToAll(Environment.TickCount));
 }

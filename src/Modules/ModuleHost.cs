@@ -1,4 +1,6 @@
 using Multibonk.Net;
+using Multibonk.Modules.DedicatedHost;
+using Multibonk.Modules.Players;
 using Multibonk.Modules.Session;
 using System.Collections.Generic;
 
@@ -51,8 +53,16 @@ public static class ModuleHost
 {
     private static readonly List<IModule> Modules = new List<IModule>();
 
+    public static SessionModule Session { get; private set; }
+    public static PlayerSyncModule PlayerSync { get; private set; }
+    internal static DedicatedHostModule DedicatedHost { get; private set; }
+
     internal static void Initialize()
     {
+        // The session comes first: the modules after it subscribe to its events when they install.
+        Session = Add(new SessionModule());
+        PlayerSync = Add(new PlayerSyncModule());
+        DedicatedHost = Add(new DedicatedHostModule());
         ModuleInstallation.InstallAll(Modules, Net.Net.Handlers);
         Net.Net.OnSessionStarted += isHost => { foreach (var module in Modules) module.OnSessionStart(isHost); };
         Net.Net.OnSessionEnded += () => { foreach (var module in Modules) module.OnSessionEnd(); };

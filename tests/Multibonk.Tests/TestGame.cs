@@ -35,11 +35,27 @@ internal static class TestGame
         });
     }
 
-    /// <summary>Ends any session and lets its end reach the modules.</summary>
+    /// <summary>Ends any session, lets its end reach the modules and goes back to the main menu.</summary>
     public static void Reset()
     {
         Net.Net.StopAll();
         FramesUntil(() => true);
         MainThread.Drain();
+        UnityEngine.SceneManagement.SceneManager.LoadScene(StandIn.World.MainMenu);
+    }
+
+    /// <summary>Hosts on the configured port and waits for the session.</summary>
+    public static int Host()
+    {
+        Mod.RequestHost();
+        FramesUntil(() => Modules.ModuleHost.Session.LocalUuid != 0);
+        return HostConfiguration.Current.Port;
+    }
+
+    /// <summary>Picks a character through the game's character menu.</summary>
+    public static void SelectCharacter(Il2Cpp.ECharacter character)
+    {
+        var menu = UnityEngine.Object.FindObjectOfType<Il2Cpp.CharacterMenu>();
+        menu.OnSelectCharacter(System.Array.Find(menu.characterButtons, b => b.characterData.eCharacter == character));
     }
 }

@@ -11,8 +11,6 @@ using Il2CppAssets.Scripts.Utility;
 using Il2CppInterop.Runtime;
 using Il2CppSystem.Collections;
 using MelonLoader;
-using Multibonk.Modules.Gameplay;
-using Multibonk.Modules.Events;
 using Multibonk.Net;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -22,7 +20,6 @@ using Application = UnityEngine.Application;
 using Enumerator = Il2CppSystem.Collections.IEnumerator;
 using Color = UnityEngine.Color;
 using Vector3 = UnityEngine.Vector3;
-using Resources = Il2CppAssets.Scripts.Actors.Player.Resources;
 using Multibonk.Modules.Session;
 
 namespace Multibonk.Modules.DedicatedHost

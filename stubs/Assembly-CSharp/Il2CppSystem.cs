@@ -1,0 +1,9 @@
+// Stand-in for Il2CppSystem, the game runtime's own base class library as the mod sees it.
+namespace Il2CppSystem.Collections
+{
+    public interface IEnumerator
+    {
+        object Current { get; }
+        bool MoveNext();
+    }
+}
