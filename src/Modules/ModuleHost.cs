@@ -1,7 +1,19 @@
 using Multibonk.Net;
 using Multibonk.Modules.DedicatedHost;
+using Multibonk.Modules.Diagnostics;
+using Multibonk.Modules.Enemies;
+using Multibonk.Modules.FinalFight;
+using Multibonk.Modules.Interactables;
+using Multibonk.Modules.MapSync;
+using Multibonk.Modules.Pickups;
 using Multibonk.Modules.Players;
+using Multibonk.Modules.PlayerState;
+using Multibonk.Modules.Purchases;
+using Multibonk.Modules.RewardChoices;
+using Multibonk.Modules.RunState;
 using Multibonk.Modules.Session;
+using Multibonk.Modules.SharedRewards;
+using Multibonk.Modules.TimeSync;
 using System.Collections.Generic;
 
 namespace Multibonk.Modules;
@@ -55,6 +67,16 @@ public static class ModuleHost
 
     public static SessionModule Session { get; private set; }
     public static PlayerSyncModule PlayerSync { get; private set; }
+    public static RunStateSyncModule RunState { get; private set; }
+    public static EnemySyncModule EnemySync { get; private set; }
+    public static InteractableSyncModule InteractableSync { get; private set; }
+    public static PlayerStateSyncModule PlayerState { get; private set; }
+    public static PickupSyncModule PickupSync { get; private set; }
+    public static PurchaseModule Purchases { get; private set; }
+    public static FinalFightSyncModule FinalFight { get; private set; }
+    public static TimeSyncModule TimeSync { get; private set; }
+    public static MapSyncModule MapSync { get; private set; }
+    public static RewardChoiceSyncModule RewardChoices { get; private set; }
     internal static DedicatedHostModule DedicatedHost { get; private set; }
 
     internal static void Initialize()
@@ -62,6 +84,18 @@ public static class ModuleHost
         // The session comes first: the modules after it subscribe to its events when they install.
         Session = Add(new SessionModule());
         PlayerSync = Add(new PlayerSyncModule());
+        RunState = Add(new RunStateSyncModule());
+        EnemySync = Add(new EnemySyncModule());
+        InteractableSync = Add(new InteractableSyncModule());
+        PlayerState = Add(new PlayerStateSyncModule());
+        PickupSync = Add(new PickupSyncModule());
+        Purchases = Add(new PurchaseModule());
+        FinalFight = Add(new FinalFightSyncModule());
+        TimeSync = Add(new TimeSyncModule());
+        MapSync = Add(new MapSyncModule());
+        RewardChoices = Add(new RewardChoiceSyncModule());
+        Add(new SharedRewardSyncModule());
+        Add(new StateDigestModule());
         DedicatedHost = Add(new DedicatedHostModule());
         ModuleInstallation.InstallAll(Modules, Net.Net.Handlers);
         Net.Net.OnSessionStarted += isHost => { foreach (var module in Modules) module.OnSessionStart(isHost); };

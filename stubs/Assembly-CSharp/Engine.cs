@@ -11,7 +11,7 @@ namespace UnityEngine
     public class Object : Il2CppObjectBase
     {
         private static int _nextInstanceId;
-        private readonly int _instanceId = ++_nextInstanceId;
+        private int _instanceId = ++_nextInstanceId;
         private string _name = "";
         internal bool Destroyed;
 
@@ -40,6 +40,77 @@ namespace UnityEngine
         }
         public static void Destroy(Object obj, float delay) => Destroy(obj);
         public static void DestroyImmediate(Object obj) => Destroy(obj);
+
+        /// <summary>Deep-clones a game object's hierarchy; references inside it point at the clones.</summary>
+        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
+
+        public static T Instantiate<T>(T original, Transform parent) where T : Object
+        {
+            var go = original as GameObject ?? (original as Component)?.gameObject
+                ?? throw new System.ArgumentException("Only game objects and components can be instantiated.");
+            var clones = new Dictionary<Object, Object>();
+            var clone = CloneTree(go, clones);
+            clone.name = go.name + "(Clone)";
+            foreach (var copy in clones.Values) Remap(copy, clones);
+            if (parent != null) clone.transform.SetParent(parent, false);
+            return original is GameObject ? (T)(Object)clone : (T)clones[original];
+        }
+
+        private static GameObject CloneTree(GameObject original, Dictionary<Object, Object> clones)
+        {
+            var copy = new GameObject(original.name) { tag = original.tag, layer = original.layer };
+            copy.SetActive(original.activeSelf);
+            clones[original] = copy;
+            clones[original.transform] = copy.transform;
+            copy.transform.localPosition = original.transform.localPosition;
+            copy.transform.rotation = original.transform.rotation;
+            copy.transform.localScale = original.transform.localScale;
+            foreach (var component in original.Components.Where(c => c is not Transform).ToArray())
+            {
+                var cloned = (Component)component.MemberwiseClone();
+                cloned.Refresh();
+                if (cloned is MonoBehaviour behaviour) behaviour.Awoken = behaviour.Started = false;
+                copy.Attach(cloned);
+                clones[component] = cloned;
+            }
+            foreach (var child in original.transform.Children.ToArray())
+                CloneTree(child.gameObject, clones).transform.SetParent(copy.transform, false);
+            return copy;
+        }
+
+        /// <summary>Points fields (and arrays and lists in them) that refer into the original hierarchy at the clones.</summary>
+        private static void Remap(Object copy, Dictionary<Object, Object> clones)
+        {
+            if (copy is not Component) return;
+            for (var type = copy.GetType(); type != typeof(Component); type = type.BaseType)
+                foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    var value = field.GetValue(copy);
+                    if (value is Object target && clones.TryGetValue(target, out var mapped)) field.SetValue(copy, mapped);
+                    else if (value is System.Array array && typeof(Object).IsAssignableFrom(array.GetType().GetElementType()))
+                    {
+                        var remapped = (System.Array)array.Clone();
+                        for (int i = 0; i < remapped.Length; i++)
+                            if (remapped.GetValue(i) is Object item && clones.TryGetValue(item, out var mappedItem)) remapped.SetValue(mappedItem, i);
+                        field.SetValue(copy, remapped);
+                    }
+                    else if (value is System.Collections.IList list && value.GetType().IsGenericType
+                             && typeof(Object).IsAssignableFrom(value.GetType().GetGenericArguments()[0]))
+                    {
+                        var remapped = (System.Collections.IList)System.Activator.CreateInstance(value.GetType());
+                        foreach (var item in list) remapped.Add(item is Object o && clones.TryGetValue(o, out var m) ? m : item);
+                        field.SetValue(copy, remapped);
+                    }
+                }
+        }
+
+        /// <summary>A clone is a new object: new pointer and instance id.</summary>
+        internal void Refresh()
+        {
+            _instanceId = ++_nextInstanceId;
+            Destroyed = false;
+            RefreshPointer();
+        }
 
         public static void DontDestroyOnLoad(Object target)
         {
@@ -123,6 +194,7 @@ namespace UnityEngine
         internal void DestroyTree()
         {
             foreach (var child in transform.Children.ToArray()) child.gameObject.DestroyTree();
+            foreach (var behaviour in _components.OfType<MonoBehaviour>().ToArray()) StandIn.Engine.Send(behaviour, "OnDestroy");
             transform.SetParent(null);
             foreach (var component in _components) component.Destroyed = true;
             Destroyed = true;
@@ -154,7 +226,16 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal bool Awoken, Started;
+
+        /// <summary>Steps the routine once a frame until it ends or this behaviour is destroyed.</summary>
+        public Coroutine StartCoroutine(Il2CppSystem.Collections.IEnumerator routine)
+        {
+            StandIn.Engine.Coroutines.Add((this, routine));
+            return new Coroutine();
+        }
     }
+
+    public sealed class Coroutine { }
 
     public class Transform : Component
     {
@@ -206,6 +287,7 @@ namespace UnityEngine
         public static Vector3 zero => new Vector3(0, 0, 0);
         public static Vector3 one => new Vector3(1, 1, 1);
         public static Vector3 up => new Vector3(0, 1, 0);
+        public static Vector3 down => new Vector3(0, -1, 0);
         public static Vector3 forward => new Vector3(0, 0, 1);
         public static Vector3 right => new Vector3(1, 0, 0);
 
@@ -228,6 +310,9 @@ namespace UnityEngine
         public override string ToString() => $"({x:0.00}, {y:0.00}, {z:0.00})";
 
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
+        public static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
+        public void Normalize() => this = normalized;
+        public static Vector3 ClampMagnitude(Vector3 vector, float maxLength) => vector.sqrMagnitude > maxLength * maxLength ? vector.normalized * maxLength : vector;
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Math.Clamp(t, 0f, 1f);
         public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDistanceDelta)
         {
@@ -270,6 +355,16 @@ namespace UnityEngine
                 return new Vector3(Wrap(ex), Wrap(ey), Wrap(ez));
             }
         }
+        public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
+        {
+            t = Math.Clamp(t, 0f, 1f);
+            float dot = a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
+            if (dot < 0f) { b = new Quaternion(-b.x, -b.y, -b.z, -b.w); dot = -dot; }
+            var q = new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t);
+            float length = MathF.Sqrt(q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w);
+            return new Quaternion(q.x / length, q.y / length, q.z / length, q.w / length);
+        }
+
         private static float Wrap(float angle) => angle < 0f ? angle + 360f : angle;
 
         public static Vector3 operator *(Quaternion q, Vector3 v)
@@ -308,6 +403,66 @@ namespace UnityEngine
     public static class Application
     {
         public static bool runInBackground { get; set; }
+        public static int targetFrameRate { get; set; } = -1;
+        /// <summary>The game's data folder: beside the executable.</summary>
+        public static string dataPath => System.IO.Path.Combine(System.AppContext.BaseDirectory, "Game_Data");
+        public static string persistentDataPath => System.IO.Path.Combine(System.AppContext.BaseDirectory, "Saves");
+    }
+
+    /// <summary>The engine's random numbers: one sequence, set by InitState, so one seed gives one layout on every peer.</summary>
+    public static class Random
+    {
+        private static uint _state = (uint)System.Environment.TickCount | 1u;
+
+        public static void InitState(int seed) => _state = (uint)seed == 0 ? 0x9E3779B9u : (uint)seed;
+
+        private static uint Next()
+        {
+            _state ^= _state << 13;
+            _state ^= _state >> 17;
+            _state ^= _state << 5;
+            return _state;
+        }
+
+        /// <summary>In [0, 1].</summary>
+        public static float value => (Next() >> 8) / (float)(1 << 24);
+
+        /// <summary>In [min, max).</summary>
+        public static int Range(int minInclusive, int maxExclusive) =>
+            maxExclusive <= minInclusive ? minInclusive : (int)(minInclusive + (long)(Next() % (ulong)((long)maxExclusive - minInclusive)));
+
+        public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
+    }
+
+    public static class Resources
+    {
+        /// <summary>Every object of the type, inactive ones and prefabs included.</summary>
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object => StandIn.Engine.Find<T>(includeInactive: true).ToArray();
+    }
+
+    public static class Mathf
+    {
+        public const float PI = MathF.PI;
+        public static float Abs(float f) => MathF.Abs(f);
+        public static float Min(float a, float b) => MathF.Min(a, b);
+        public static float Max(float a, float b) => MathF.Max(a, b);
+        public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
+        public static float Clamp01(float value) => Clamp(value, 0f, 1f);
+        public static float Exp(float power) => MathF.Exp(power);
+        public static float Cos(float f) => MathF.Cos(f);
+        public static float Sin(float f) => MathF.Sin(f);
+        public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
+        public static float Sqrt(float f) => MathF.Sqrt(f);
+        public static bool Approximately(float a, float b) => MathF.Abs(b - a) < MathF.Max(1e-6f * MathF.Max(MathF.Abs(a), MathF.Abs(b)), 1e-45f * 8f);
+        /// <summary>The shortest signed difference between two angles, in degrees.</summary>
+        public static float DeltaAngle(float current, float target)
+        {
+            float delta = (target - current) % 360f;
+            if (delta > 180f) delta -= 360f;
+            if (delta < -180f) delta += 360f;
+            return delta;
+        }
+        public static int RoundToInt(float f) => (int)MathF.Round(f);
     }
 }
 
@@ -339,7 +494,7 @@ namespace UnityEngine.SceneManagement
         /// <summary>Unloads the active scene's objects, then builds the named scene in code.</summary>
         public static void LoadScene(string sceneName)
         {
-            foreach (var go in StandIn.Engine.GameObjects.Where(g => g.scene.Handle == _active.Handle && g.transform.parent == null).ToArray())
+            foreach (var go in StandIn.Engine.GameObjects.Where(g => g.scene.IsValid() && g.scene.Handle == _active.Handle && g.transform.parent == null).ToArray())
                 Object.Destroy(go);
             _active = new Scene(_nextHandle++, sceneName);
             StandIn.Engine.BuildScene(sceneName);
@@ -359,6 +514,7 @@ namespace StandIn
     public static class Engine
     {
         internal static readonly List<GameObject> GameObjects = new List<GameObject>();
+        internal static readonly List<(MonoBehaviour Owner, Il2CppSystem.Collections.IEnumerator Routine)> Coroutines = new();
         private static readonly Dictionary<string, Action> SceneBuilders = new Dictionary<string, Action>();
         private static readonly Dictionary<(Type, string), MethodInfo> Messages = new Dictionary<(Type, string), MethodInfo>();
 
@@ -397,6 +553,11 @@ namespace StandIn
             }
             foreach (var behaviour in ActiveBehaviours()) Send(behaviour, "FixedUpdate");
             foreach (var behaviour in ActiveBehaviours()) Send(behaviour, "Update");
+            foreach (var coroutine in Coroutines.ToArray())
+            {
+                bool running = coroutine.Owner != null && coroutine.Routine.MoveNext();
+                if (!running) Coroutines.Remove(coroutine);
+            }
         }
 
         public static void LateUpdate()
@@ -411,7 +572,7 @@ namespace StandIn
         private static MonoBehaviour[] ActiveBehaviours() =>
             Find<MonoBehaviour>(includeInactive: false).Where(b => b.enabled && !b.Destroyed).ToArray();
 
-        private static void Send(MonoBehaviour behaviour, string message)
+        internal static void Send(MonoBehaviour behaviour, string message)
         {
             if (behaviour.Destroyed) return;
             var key = (behaviour.GetType(), message);

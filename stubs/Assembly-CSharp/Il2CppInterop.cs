@@ -9,7 +9,10 @@ namespace Il2CppInterop.Runtime.InteropTypes
     {
         private static long _nextPointer;
 
-        public IntPtr Pointer { get; } = new IntPtr(Interlocked.Increment(ref _nextPointer));
+        public IntPtr Pointer { get; private set; } = new IntPtr(Interlocked.Increment(ref _nextPointer));
+
+        /// <summary>A copied wrapper stands for a new native object.</summary>
+        protected void RefreshPointer() => Pointer = new IntPtr(Interlocked.Increment(ref _nextPointer));
 
         public T TryCast<T>() where T : Il2CppObjectBase => this as T;
 
@@ -22,4 +25,17 @@ namespace Il2CppInterop.Runtime.Injection
 {
     /// <summary>Registers managed types with the native runtime; the mod imports the namespace only.</summary>
     public static class ClassInjector { }
+}
+
+namespace Il2CppInterop.Runtime.InteropTypes.Arrays
+{
+    /// <summary>A native array of object references.</summary>
+    public class Il2CppReferenceArray<T> : Il2CppObjectBase
+    {
+    }
+
+    /// <summary>A native array of values.</summary>
+    public class Il2CppStructArray<T> : Il2CppObjectBase
+    {
+    }
 }

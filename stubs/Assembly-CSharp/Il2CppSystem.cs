@@ -7,3 +7,17 @@ namespace Il2CppSystem.Collections
         bool MoveNext();
     }
 }
+
+namespace Il2CppSystem.Collections.Generic
+{
+    public class List<T> : System.Collections.Generic.List<T>
+    {
+    }
+}
+
+namespace Il2CppSystem.Collections.Generic
+{
+    public class Dictionary<TKey, TValue> : System.Collections.Generic.Dictionary<TKey, TValue>
+    {
+    }
+}

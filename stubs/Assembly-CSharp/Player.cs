@@ -1,5 +1,9 @@
-// Stand-in for the game's player: the local player's body and its renderer.
+// Stand-in for the game's local player: its body, its renderer and the level-up it reacts to.
 using System.Runtime.CompilerServices;
+using Il2Cpp;
+using Il2CppAssets.Scripts.UI.InGame.Levelup;
+using Il2CppAssets.Scripts.UI.InGame.Rewards;
+using Il2CppInventory__Items__Pickups.Xp_and_Levels;
 using UnityEngine;
 
 namespace Il2Cpp
@@ -23,8 +27,19 @@ namespace Il2Cpp
 
 namespace Il2CppAssets.Scripts.Actors.Player
 {
+    /// <summary>The local player. Its inventory lasts the whole run; each level reached opens the level-up screen.</summary>
     public class MyPlayer : MonoBehaviour
     {
         public static MyPlayer Instance { get; internal set; }
+        public PlayerInventory inventory;
+
+        static MyPlayer() => PlayerXp.A_LevelUp += _ => { if (Instance != null) Instance.OnLevelUp(); };
+
+        public bool IsDead() => inventory.playerHealth.dead;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnLevelUp() => EncounterWindows.Instance?.AddEncounter(EEncounter.LevelUp);
+
+        public void TeleportPlayerImmediate(Vector3 position, Vector3 forward, Vector3 cameraForward, float delay) => transform.position = position;
     }
 }

@@ -26,3 +26,34 @@ namespace UnityEngine.Networking
     /// <summary>The engine's web requests; the mod imports the namespace only.</summary>
     public class UnityWebRequest { }
 }
+
+namespace UnityEngine
+{
+    public class Mesh : Object { }
+    public class Texture : Object { }
+
+    public struct Color32
+    {
+        public byte r, g, b, a;
+        public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
+    }
+
+    public class Texture2D : Texture
+    {
+        public Color32[] pixels32 = System.Array.Empty<Color32>();
+        public Color32[] GetPixels32() => pixels32;
+    }
+    public class MeshFilter : Component { }
+    public class ParticleSystem : Component { }
+}
+
+namespace UnityEngine.Rendering { }
+
+namespace Il2CppTMPro
+{
+    /// <summary>A text label; it holds its text.</summary>
+    public class TextMeshProUGUI
+    {
+        public string text;
+    }
+}

@@ -1,6 +1,14 @@
-// Stand-in for the game's scenes: built in code, not loaded from files.
+// Stand-in for the game's scenes and prefabs: built in code, not loaded from files.
+using System.Collections.Generic;
+using System.Linq;
 using Il2Cpp;
 using Il2CppAssets.Scripts.Actors.Player;
+using Il2CppAssets.Scripts.Game.Spawning.New;
+using Il2CppAssets.Scripts.Inventory__Items__Pickups.Chests;
+using Il2CppAssets.Scripts.Inventory__Items__Pickups.Pickups;
+using Il2CppAssets.Scripts.Managers;
+using Il2CppAssets.Scripts.UI.HUD;
+using Il2CppAssets.Scripts.UI.InGame.Levelup;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -10,13 +18,54 @@ namespace StandIn
     {
         public const string MainMenu = "MainMenu";
         public const string Stage = "Stage";
+        public const string FinalStage = "FinalStage";
+        /// <summary>The layer of solid scenery.</summary>
+        public const int ObjectLayer = 9;
 
-        /// <summary>Registers the scenes and opens the main menu.</summary>
+        private static readonly List<GameObject> Prefabs = new List<GameObject>();
+        private static PlayerInventory _runInventory;
+
+        /// <summary>Makes the prefabs, registers the scenes and opens the main menu.</summary>
         public static void Build()
         {
+            if (Prefabs.Count == 0) MakePrefabs();
             Engine.RegisterScene(MainMenu, BuildMainMenu);
-            Engine.RegisterScene(Stage, BuildStage);
+            Engine.RegisterScene(Stage, () => BuildStage(final: false));
+            Engine.RegisterScene(FinalStage, () => BuildStage(final: true));
             SceneManager.LoadScene(MainMenu);
+        }
+
+        /// <summary>The prefab carrying a component of this type.</summary>
+        public static GameObject Prefab<T>() where T : Component => Prefabs.First(p => p.GetComponent<T>() != null);
+
+        public static GameObject Scenery => Prefabs.First(p => p.name == "Rock");
+
+        internal static void NewRun() => _runInventory = new PlayerInventory();
+
+        /// <summary>Prefabs are made before any scene exists, so they belong to none.</summary>
+        private static void MakePrefabs()
+        {
+            GameObject Make<T>(string name) where T : Component
+            {
+                var prefab = new GameObject(name);
+                prefab.AddComponent<BoxCollider>().isTrigger = true;
+                if (typeof(T) != typeof(BoxCollider)) prefab.AddComponent(typeof(T));
+                Prefabs.Add(prefab);
+                return prefab;
+            }
+            Make<InteractableChest>("Chest");
+            Make<InteractableShrineBalance>("Shrine Balance");
+            Make<InteractableShrineChallenge>("Shrine Challenge");
+            Make<InteractableShrineCursed>("Shrine Cursed");
+            Make<InteractableShrineGreed>("Shrine Greed");
+            Make<InteractableShrineMagnet>("Shrine Magnet");
+            Make<InteractableShrineMoai>("Shrine Moai");
+            Make<InteractableMicrowave>("Microwave");
+            Make<OpenChest>("Open Chest");
+            Make<InteractablePortalFinal>("Final Portal");
+            var rock = Make<BoxCollider>("Rock");
+            rock.layer = ObjectLayer;
+            rock.GetComponent<BoxCollider>().isTrigger = false;
         }
 
         private static void BuildMainMenu()
@@ -30,17 +79,97 @@ namespace StandIn
             characters.AddComponent<CharacterMenu>().TryInit();
         }
 
-        private static void BuildStage()
+        private static T Add<T>(string name) where T : Component, new() => new GameObject(name).AddComponent<T>();
+
+        private static void BuildStage(bool final)
         {
-            GameManager.Instance = new GameObject("Game Manager").AddComponent<GameManager>();
+            _runInventory ??= new PlayerInventory();
+            GameManager.Instance = Add<GameManager>("Game Manager");
+            var enemies = Add<EnemyManager>("Enemy Manager");
+            EnemyManager.Instance = enemies;
+            enemies.summonerController = enemies.gameObject.AddComponent<SummonerController>();
+            PickupManager.Instance = Add<PickupManager>("Pickup Manager");
+            EffectManager.Instance = Add<EffectManager>("Effect Manager");
+            EffectManager.Instance.openChestNormal = Prefab<OpenChest>();
+            BuildWindows();
+            BuildPlayer();
+
+            var map = new GameObject("Map Generation");
+            map.AddComponent<MapGenerationController>();
+            map.AddComponent<ProceduralTileGeneration>();
+            map.AddComponent<RsgController>();
+            map.AddComponent<SpawnInteractables>();
+            map.AddComponent<RandomObjectPlacer>();
+            Add<FullMap>("Full Map");
+
+            if (final) BuildFinalArena();
+            else BuildBossArena();
+        }
+
+        private static void BuildPlayer()
+        {
             var player = new GameObject("Player");
             player.AddComponent<Rigidbody>();
             player.AddComponent<CapsuleCollider>();
+            player.AddComponent<PlayerMovement>();
             player.AddComponent<PlayerRenderer>();
             var model = new GameObject("Model");
             model.transform.SetParent(player.transform);
             model.AddComponent<MeshRenderer>();
-            MyPlayer.Instance = player.AddComponent<MyPlayer>();
+            var local = player.AddComponent<MyPlayer>();
+            local.inventory = _runInventory;
+            MyPlayer.Instance = local;
+        }
+
+        private static void BuildWindows()
+        {
+            var windows = Add<EncounterWindows>("Encounter Windows");
+            EncounterWindows.Instance = windows;
+            T Window<T>(string name) where T : Il2CppAssets.Scripts.UI.InGame.Rewards.BaseEncounterWindow, new()
+            {
+                var window = new GameObject(name).AddComponent<T>();
+                window.transform.SetParent(windows.transform);
+                window.window = new GameObject(name + " Panel");
+                window.window.transform.SetParent(window.transform);
+                window.window.SetActive(false);
+                return window;
+            }
+            windows.levelupScreen = Window<LevelupScreen>("Levelup Screen");
+            windows.chestWindow = Window<ChestWindowUi>("Chest Window");
+            windows.microwaveWindow = Window<MicrowaveUi>("Microwave Window");
+            windows.encounterWindow = Window<EncounterUi>("Encounter Window");
+        }
+
+        private static void BuildBossArena()
+        {
+            var spawner = Add<InteractableBossSpawner>("Boss Spawner");
+            spawner.transform.position = new Vector3(30f, 0f, 30f);
+            var portal = Add<InteractablePortal>("Portal");
+            portal.transform.position = new Vector3(30f, 0f, 36f);
+            portal.gameObject.SetActive(false);
+            spawner.portal = portal.gameObject;
+        }
+
+        private static void BuildFinalArena()
+        {
+            var fight = Add<FinalFightController>("Final Fight");
+            fight.transform.position = new Vector3(0f, 0f, 40f);
+            fight.pylons = Enumerable.Range(0, 3).Select(i =>
+            {
+                var pylon = Add<BossPylon>("Pylon " + i);
+                pylon.transform.position = pylon.startPosition = fight.transform.position + new Vector3(-12f + 12f * i, 0f, -6f);
+                var zone = pylon.gameObject.AddComponent<BoxCollider>();
+                zone.isTrigger = true;
+                zone.size = new Vector3(4f, 4f, 4f);
+                pylon.gameObject.SetActive(false);
+                return pylon;
+            }).ToArray();
+            Add<InteractableBossSpawnerFinal>("Final Boss Spawner").transform.position = new Vector3(0f, 0f, 30f);
+            var cinematic = Add<FianlBossCinematic>("Final Boss Cinematic");
+            cinematic.finalPortal = Object.Instantiate(Prefab<InteractablePortalFinal>());
+            cinematic.finalPortal.transform.position = new Vector3(0f, 0f, 50f);
+            cinematic.finalPortal.SetActive(false);
+            Add<ObjectiveUi>("Objective");
         }
     }
 }

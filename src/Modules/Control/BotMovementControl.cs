@@ -19,8 +19,6 @@ using Il2CppAssets.Scripts.Systems.Instances;
 using Il2CppAssets.Scripts.Systems.Steam.Core;
 using Il2CppAssets.Scripts.UI.Panels;
 using Il2CppAssets.Scripts.Utils;
-using Multibonk.Core.Network;
-using Multibonk.Core.State;
 using UnityEngine;
 using Object = UnityEngine.Object;
 

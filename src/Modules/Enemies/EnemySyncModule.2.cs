@@ -11,7 +11,6 @@ using Il2CppAssets.Scripts.Game.Spawning.New;
 using Il2CppAssets.Scripts.Inventory__Items__Pickups;
 using Il2CppAssets.Scripts.Managers;
 using Il2CppAssets.Scripts.Saves___Serialization.Progression.Stats;
-using Multibonk.Modules.Gameplay;
 using Multibonk.Net;
 using UnityEngine;
 
@@ -285,5 +284,20 @@ internal sealed class EnemyHealthUpdatePacket : IPacket
         /// Must be reset between sessions, or sequences restarting from 1 will be rejected.
         /// </summary>
         public void Reset() => LastAccepted = 0;
+    }
+}
+
+namespace Multibonk.Modules.Enemies
+{
+    /// <summary>Wire ids of the enemy packets, as their packet classes write them.</summary>
+    internal enum PacketTypes
+    {
+        ENEMY_DAMAGE_PACKET = 12,
+        ENEMY_DEATH_PACKET = 13,
+        ENEMY_HEALTH_UPDATE_PACKET = 14,
+        ENEMY_SPAWN_PACKET = 15,
+        ENEMY_TRANSFORM_BATCH_PACKET = 32,
+        SHARED_DAMAGE_CREDIT_PACKET = 52,
+        ENEMY_DESPAWN_PACKET = 53,
     }
 }

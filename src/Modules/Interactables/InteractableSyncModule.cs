@@ -145,6 +145,22 @@ namespace Multibonk.Modules.Interactables
             return found;
         }
 
+        /// <summary>
+        /// The prefix of the native reward chest spawn: a challenge run here for a remote player
+        /// sends its chest to that player, and the host spawns none of its own. Any other chest
+        /// spawns natively.
+        /// </summary>
+        internal bool RouteChallengeChest(GameObject chestPrefab, Vector3 position)
+        {
+            if (!Net.InSession || !Net.IsHost) return true;
+            var remote = _completingChallenge ?? FindNativeChallengeCompletion();
+            if (remote == null || remote.RewardSent) return true;
+            remote.RewardSent = true;
+            remote.Requester.Send(new ChallengeRewardPacket(remote.Grant.PositionId, remote.Grant.Token, position));
+            Log.Info($"[ChallengeTrace] Routed the challenge reward chest to requester uuid={remote.Grant.PlayerId}.");
+            return false;
+        }
+
         private void HandleChallengeReward(NetReader reader, Connection from)
         {
             string positionId = reader.ReadString();

@@ -12,7 +12,6 @@ using Il2CppAssets.Scripts.Menu.Shop;
 using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppInventory__Items__Pickups;
 using Il2CppInventory__Items__Pickups.Xp_and_Levels;
-using Multibonk.Gameplay;
 using Multibonk.Network;
 using Multibonk.Net;
 using Multibonk.Modules.DedicatedHost;

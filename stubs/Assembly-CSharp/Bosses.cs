@@ -1,0 +1,78 @@
+// Stand-in for the game's boss arenas and portals: a spawner summons the stage boss, its defeat shows the portal to the next stage.
+using Il2CppAssets.Scripts.Actors.Enemies;
+using Il2CppAssets.Scripts.Managers;
+using UnityEngine;
+
+namespace Il2Cpp
+{
+    /// <summary>Summons the stage boss; once every boss it summoned is dead, its reward portal appears.</summary>
+    public class InteractableBossSpawner : MonoBehaviour
+    {
+        public Il2CppSystem.Collections.Generic.List<Enemy> bossEnemies;
+        public int numBossesDefeated;
+        public GameObject portal;
+        public bool activated;
+
+        public bool Interact()
+        {
+            if (activated) return false;
+            activated = true;
+            bossEnemies = EnemyManager.Instance.summonerController.SpawnStageBoss(transform.position + new Vector3(0f, 0f, 8f));
+            return true;
+        }
+
+        private void Update()
+        {
+            if (!activated || bossEnemies == null || bossEnemies.Count == 0) return;
+            for (int i = bossEnemies.Count - 1; i >= 0; i--)
+            {
+                if (bossEnemies[i] != null && !bossEnemies[i].IsDead()) continue;
+                bossEnemies.RemoveAt(i);
+                numBossesDefeated++;
+            }
+            if (bossEnemies.Count == 0 && portal != null) portal.SetActive(true);
+        }
+    }
+
+    /// <summary>On the final stage: starts the final fight.</summary>
+    public class InteractableBossSpawnerFinal : MonoBehaviour
+    {
+        public bool activated;
+
+        public bool Interact()
+        {
+            if (activated) return false;
+            activated = true;
+            Object.FindObjectOfType<FinalFightController>()?.StartFight();
+            return true;
+        }
+    }
+
+    /// <summary>Takes the run to the next stage; the last regular stage leads to the final stage.</summary>
+    public class InteractablePortal : MonoBehaviour
+    {
+        public bool Interact()
+        {
+            if (MapController.IsLastStage()) MapController.LoadFinalStage();
+            else MapController.LoadNextStage();
+            return true;
+        }
+    }
+
+    /// <summary>The way out after the final boss: using it wins the run.</summary>
+    public class InteractablePortalFinal : MonoBehaviour
+    {
+        public bool Interact()
+        {
+            if (GameManager.Instance == null || GameManager.Instance.isGameOver) return false;
+            GameManager.Instance.OnVictory();
+            return true;
+        }
+    }
+
+    /// <summary>Holds the final stage's exit, shown once the final boss is beaten.</summary>
+    public class FianlBossCinematic : MonoBehaviour
+    {
+        public GameObject finalPortal;
+    }
+}

@@ -1,0 +1,371 @@
+// Stand-in for the game's enemies: enemy data, spawning, damage, death and the wave summoner.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using Il2Cpp;
+using Il2CppAssets.Scripts.Actors.Enemies;
+using Il2CppAssets.Scripts.Actors.Player;
+using Il2CppAssets.Scripts.Game.Spawning.New;
+using Il2CppAssets.Scripts.Managers;
+using Il2CppAssets.Scripts.Saves___Serialization.Progression.Achievements;
+using Il2CppAssets.Scripts.Saves___Serialization.Progression.Stats;
+using Il2CppAssets.Scripts.Utility;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+namespace Il2CppAssets.Scripts.Actors.Enemies
+{
+    public enum EEnemy { Slime, Skeleton, Bat, Golem, Overlord }
+
+    [Flags]
+    public enum EEnemyFlag { None = 0, Wave = 1, Boss = 2, StageBoss = 4, FinalBoss = 8 }
+
+    /// <summary>An enemy kind: an asset, numbered the same on every peer.</summary>
+    public class EnemyData : Object
+    {
+        public EEnemy enemyName;
+        public float baseHp;
+        public int damage;
+        public float speed;
+    }
+
+    /// <summary>The animated body of an enemy; it stops ticking while paused.</summary>
+    public class AnimatedMesh
+    {
+        public bool paused;
+        public int Tick;
+        public void Pause() => paused = true;
+        public void UnPause() => paused = false;
+    }
+
+    /// <summary>Walks toward its target, hurts the player it touches, and dies at 0 hp.</summary>
+    public class Enemy : MonoBehaviour
+    {
+        public static Action<Enemy> A_HealthChange;
+        private const float ContactRange = 1.5f;
+        private const float ContactCooldown = 1f;
+        private const float TeleportRange = 60f;
+        private const float DespawnRange = 200f;
+
+        public EnemyData enemyData;
+        public EEnemyFlag flags;
+        public int waveNumber;
+        public float maxHp;
+        private float _hp;
+        public Transform followTarget;
+        public Rigidbody target;
+        public Rigidbody rb;
+        public AnimatedMesh animatedMesh = new AnimatedMesh();
+        public bool deathFunctionCalled;
+        public bool isDyingNextFrame;
+        public bool isInvulnerable;
+        /// <summary>The challenge shrine that summoned this enemy, told when it dies.</summary>
+        internal Il2Cpp.InteractableShrineChallenge challenge;
+        /// <summary>Told after every hit this enemy takes.</summary>
+        internal Action<Enemy> onDamaged;
+        private bool _frozen;
+        private bool _specialAttacks = true;
+        private float _nextContact;
+        private float _nextTargetSearch;
+
+        public float hp
+        {
+            get => _hp;
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            set { _hp = value; A_HealthChange?.Invoke(this); }
+        }
+
+        public bool IsBoss() => (flags & (EEnemyFlag.Boss | EEnemyFlag.StageBoss | EEnemyFlag.FinalBoss)) != 0;
+        public bool IsStageBoss() => (flags & EEnemyFlag.StageBoss) != 0;
+        public bool IsFinalBoss() => (flags & EEnemyFlag.FinalBoss) != 0;
+        public bool IsDead() => deathFunctionCalled;
+        public bool IsDeadOrDyingNextFrame() => deathFunctionCalled || isDyingNextFrame;
+        public void Freeze() => _frozen = true;
+        public void MakeInvulnerable(bool invulnerable) => isInvulnerable = invulnerable;
+        public void DisableSpecialAttacks() => _specialAttacks = false;
+
+        private void Update()
+        {
+            if (IsDeadOrDyingNextFrame() || MyTime.paused) return;
+            animatedMesh.Tick++;
+            if (Time.time >= _nextTargetSearch)
+            {
+                _nextTargetSearch = Time.time + 0.5f;
+                FindTarget();
+            }
+            if (_frozen || followTarget == null) return;
+            float distance = Vector3.Distance(transform.position, followTarget.position);
+            if (distance > DespawnRange) { TryDespawn(); return; }
+            if (distance > TeleportRange) TryTeleport();
+            transform.position = Vector3.MoveTowards(transform.position, followTarget.position, enemyData.speed * Time.deltaTime);
+            var local = MyPlayer.Instance;
+            if (local != null && followTarget == local.transform && distance <= ContactRange && Time.time >= _nextContact)
+            {
+                _nextContact = Time.time + ContactCooldown;
+                local.inventory.playerHealth.DamagePlayer(this, enemyData.damage);
+            }
+        }
+
+        /// <summary>Targets the local player.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void FindTarget()
+        {
+            var local = MyPlayer.Instance;
+            followTarget = local != null ? local.transform : null;
+            target = local != null ? local.GetComponent<Rigidbody>() : null;
+        }
+
+        /// <summary>A far enemy jumps close to its target again.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void TryTeleport()
+        {
+            if (followTarget != null) transform.position = followTarget.position + (transform.position - followTarget.position).normalized * 20f;
+        }
+
+        /// <summary>An enemy lost far away goes back to the pool.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void TryDespawn() => ReleaseToPool();
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Damage(DamageContainer damageContainer) => TakeDamage(damageContainer);
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void DamageExternal(DamageContainer dc) => TakeDamage(dc);
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void DamageFromPlayerOther(DamageContainer dc) => TakeDamage(dc);
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void DamageFromPlayerWeapon(DamageContainer dc) => TakeDamage(dc);
+
+        private void TakeDamage(DamageContainer dc)
+        {
+            if (IsDeadOrDyingNextFrame() || isInvulnerable) return;
+            dc.enemy = this;
+            RunStats.OnEnemyDamaged(this, dc);
+            TrackStats.OnEnemyDamage(this, dc);
+            hp = Math.Max(0f, hp - dc.damage);
+            if (hp <= 0f) EnemyDied(dc);
+            onDamaged?.Invoke(this);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void EnemyDied() => Die(null);
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void EnemyDied(DamageContainer dc) => Die(dc);
+
+        private void Die(DamageContainer dc)
+        {
+            if (deathFunctionCalled) return;
+            deathFunctionCalled = true;
+            TrackStats.OnEnemyDied(this);
+            AchievementTracker.OnEnemyDied(this);
+            EnemyManager.Instance?.OnEnemyDied(this);
+            if (challenge != null) challenge.EnemyDied(this);
+            ReleaseToPool();
+        }
+
+        /// <summary>Leaves the world; the enemy counts as gone.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ReleaseToPool()
+        {
+            EnemyManager.Instance?.Forget(this);
+            Destroy(gameObject);
+        }
+    }
+}
+
+namespace Il2Cpp
+{
+    /// <summary>The on-screen marker that points at a boss and shows its name and health.</summary>
+    public class TargetOfInterestPrefab : MonoBehaviour
+    {
+        public Enemy enemy;
+        public Il2CppTMPro.TextMeshProUGUI t_hp = new Il2CppTMPro.TextMeshProUGUI();
+        public Il2CppTMPro.TextMeshProUGUI t_name = new Il2CppTMPro.TextMeshProUGUI();
+
+        private void Update()
+        {
+            if (enemy == null) return;
+            t_name.text = enemy.enemyData.name;
+            t_hp.text = $"{Mathf.RoundToInt(enemy.hp)}/{Mathf.RoundToInt(enemy.maxHp)}";
+        }
+    }
+
+    public enum EElement { None, Fire, Ice, Lightning, Poison }
+    public enum EDamageEffect { None, Burn, Freeze, Shock, Poison, Bleed, Knockback, Stun, Slow, Charm }
+    [Flags]
+    public enum DcFlags { None = 0, Crit = 1, Aoe = 2, Dot = 4, Reflect = 8, Thorns = 16 }
+
+    /// <summary>One hit on an enemy.</summary>
+    public class DamageContainer : Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase
+    {
+        public DamageContainer(float procCoefficient, string damageSource)
+        {
+            this.procCoefficient = procCoefficient;
+            this.damageSource = damageSource;
+        }
+
+        public float damage;
+        public bool crit;
+        public EElement element;
+        public EDamageEffect damageEffect;
+        public float procCoefficient;
+        public string damageSource;
+        public Vector3 direction;
+        public float knockback;
+        public bool isExecute;
+        public bool canProcJoe = true;
+        public DcFlags flags;
+        public int damageBlockedByArmor;
+        public Enemy enemy;
+    }
+}
+
+namespace Il2CppAssets.Scripts.Managers
+{
+    /// <summary>Creates the stage's enemies around the player and keeps the live ones.</summary>
+    public class EnemyManager : MonoBehaviour
+    {
+        public static EnemyManager Instance { get; internal set; }
+        public SummonerController summonerController;
+        public readonly List<Enemy> enemies = new List<Enemy>();
+        public int enemiesKilled;
+
+        /// <summary>Spawns at a position.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public Enemy SpawnEnemy(EnemyData enemyData, Vector3 position, int waveNumber, bool forceSpawn, EEnemyFlag flag, bool canBeElite, float hpMultiplier)
+            => Create(enemyData, position, waveNumber, flag, hpMultiplier);
+
+        /// <summary>Spawns a wave enemy at a random spot around the player.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public Enemy SpawnEnemy(EnemyData enemyData, int waveNumber, bool forceSpawn, EEnemyFlag flag, bool canBeElite)
+        {
+            var around = MyPlayer.Instance != null ? MyPlayer.Instance.transform.position : Vector3.zero;
+            float angle = UnityEngine.Random.Range(0f, MathF.PI * 2f);
+            return Create(enemyData, around + new Vector3(MathF.Cos(angle), 0f, MathF.Sin(angle)) * 25f, waveNumber, flag, 1f);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public Enemy SpawnBoss(EnemyData enemyData, Vector3 position) => Create(enemyData, position, 0, EEnemyFlag.FinalBoss, 1f);
+
+        private Enemy Create(EnemyData data, Vector3 position, int waveNumber, EEnemyFlag flag, float hpMultiplier)
+        {
+            var go = new GameObject(data.name);
+            go.transform.position = position;
+            go.AddComponent<CapsuleCollider>();
+            go.AddComponent<MeshRenderer>();
+            var enemy = go.AddComponent<Enemy>();
+            enemy.rb = go.AddComponent<Rigidbody>();
+            enemy.enemyData = data;
+            enemy.flags = flag;
+            enemy.waveNumber = waveNumber;
+            enemy.maxHp = data.baseHp * hpMultiplier * ((flag & (EEnemyFlag.StageBoss | EEnemyFlag.FinalBoss)) != 0 ? 20f : 1f);
+            enemy.hp = enemy.maxHp;
+            enemies.Add(enemy);
+            if (enemy.IsBoss())
+            {
+                var marker = new GameObject("Target Of Interest").AddComponent<TargetOfInterestPrefab>();
+                marker.enemy = enemy;
+                marker.transform.SetParent(go.transform, false);
+            }
+            return enemy;
+        }
+
+        internal void OnEnemyDied(Enemy enemy) => enemiesKilled++;
+        public int GetNumEnemies() => enemies.Count;
+        internal void Forget(Enemy enemy) => enemies.Remove(enemy);
+
+        /// <summary>The enemy kinds of the game, made once as assets.</summary>
+        public static EnemyData[] Catalog => _catalog ??= Enum.GetValues<EEnemy>().Select((kind, i) => new EnemyData
+        {
+            name = kind.ToString(), enemyName = kind, baseHp = 10f + 15f * i, damage = 5 + 2 * i, speed = 3f + (i % 3),
+        }).ToArray();
+        private static EnemyData[] _catalog;
+    }
+}
+
+namespace Il2CppAssets.Scripts.Game.Spawning.New
+{
+    /// <summary>The stage's timeline: each event starts a wave; the boss and the final swarm come on demand.</summary>
+    public class SummonerController : MonoBehaviour
+    {
+        /// <summary>Seconds into the stage at which each timeline event starts.</summary>
+        public float[] eventTimes = { 5f, 60f, 120f, 180f };
+        public int nextEvent;
+
+        private void Update()
+        {
+            while (nextEvent < eventTimes.Length && MyTime.stageTimer >= eventTimes[nextEvent])
+                StartEvent(nextEvent++);
+        }
+
+        /// <summary>Spawns the event's wave: a few enemies of one kind.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void StartEvent(int eventIndex)
+        {
+            var data = EnemyManager.Catalog[eventIndex % 3];
+            for (int i = 0; i < 3 + eventIndex; i++)
+                EnemyManager.Instance.SpawnEnemy(data, eventIndex + 1, false, EEnemyFlag.Wave, false);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void StartFinalSwarm()
+        {
+            for (int i = 0; i < 10; i++)
+                EnemyManager.Instance.SpawnEnemy(EnemyManager.Catalog[i % 3], eventTimes.Length + 1, true, EEnemyFlag.Wave, false);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public Il2CppSystem.Collections.Generic.List<Enemy> SpawnStageBoss(Vector3 position)
+        {
+            var bosses = new Il2CppSystem.Collections.Generic.List<Enemy>();
+            bosses.Add(EnemyManager.Instance.SpawnEnemy(EnemyManager.Catalog[3], position, 0, true, EEnemyFlag.StageBoss, false, 1f));
+            return bosses;
+        }
+    }
+}
+
+namespace Il2CppAssets.Scripts.Saves___Serialization.Progression.Stats
+{
+    public enum EMyStat { TotalKills, ENEMIES, RUNS, DamageDealt }
+
+    /// <summary>The run's tallies.</summary>
+    public static class RunStats
+    {
+        private static readonly Dictionary<EMyStat, int> Stats = new Dictionary<EMyStat, int>();
+
+        public static int GetStat(EMyStat stat) => Stats.TryGetValue(stat, out var value) ? value : 0;
+        internal static void Add(EMyStat stat, int amount) => Stats[stat] = GetStat(stat) + amount;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void OnEnemyDamaged(Enemy enemy, DamageContainer dc) => Add(EMyStat.DamageDealt, (int)dc.damage);
+    }
+
+    /// <summary>The profile's kill and damage counters.</summary>
+    public static class TrackStats
+    {
+        public static int kills;
+        public static float damage;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void OnEnemyDied(Enemy enemy)
+        {
+            kills++;
+            RunStats.Add(EMyStat.TotalKills, 1);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void OnEnemyDamage(Enemy enemy, DamageContainer dc) => damage += dc.damage;
+    }
+}
+
+namespace Il2CppAssets.Scripts.Saves___Serialization.Progression.Achievements
+{
+    public static class AchievementTracker
+    {
+        public static int enemiesKilled;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void OnEnemyDied(Enemy enemy) => enemiesKilled++;
+    }
+}
