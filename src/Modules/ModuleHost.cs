@@ -1,4 +1,5 @@
 using Multibonk.Net;
+using Multibonk.Modules.CombatVisuals;
 using Multibonk.Modules.DedicatedHost;
 using Multibonk.Modules.Diagnostics;
 using Multibonk.Modules.Enemies;
@@ -77,6 +78,7 @@ public static class ModuleHost
     public static TimeSyncModule TimeSync { get; private set; }
     public static MapSyncModule MapSync { get; private set; }
     public static RewardChoiceSyncModule RewardChoices { get; private set; }
+    public static CombatVisualSyncModule CombatVisuals { get; private set; }
     internal static DedicatedHostModule DedicatedHost { get; private set; }
 
     internal static void Initialize()
@@ -94,6 +96,7 @@ public static class ModuleHost
         TimeSync = Add(new TimeSyncModule());
         MapSync = Add(new MapSyncModule());
         RewardChoices = Add(new RewardChoiceSyncModule());
+        CombatVisuals = Add(new CombatVisualSyncModule());
         Add(new SharedRewardSyncModule());
         Add(new StateDigestModule());
         DedicatedHost = Add(new DedicatedHostModule());

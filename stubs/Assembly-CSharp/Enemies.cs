@@ -30,15 +30,6 @@ namespace Il2CppAssets.Scripts.Actors.Enemies
         public float speed;
     }
 
-    /// <summary>The animated body of an enemy; it stops ticking while paused.</summary>
-    public class AnimatedMesh
-    {
-        public bool paused;
-        public int Tick;
-        public void Pause() => paused = true;
-        public void UnPause() => paused = false;
-    }
-
     /// <summary>Walks toward its target, hurts the player it touches, and dies at 0 hp.</summary>
     public class Enemy : MonoBehaviour
     {
@@ -56,7 +47,7 @@ namespace Il2CppAssets.Scripts.Actors.Enemies
         public Transform followTarget;
         public Rigidbody target;
         public Rigidbody rb;
-        public AnimatedMesh animatedMesh = new AnimatedMesh();
+        public AnimatedMesh animatedMesh;
         public bool deathFunctionCalled;
         public bool isDyingNextFrame;
         public bool isInvulnerable;
@@ -88,7 +79,6 @@ namespace Il2CppAssets.Scripts.Actors.Enemies
         private void Update()
         {
             if (IsDeadOrDyingNextFrame() || MyTime.paused) return;
-            animatedMesh.Tick++;
             if (Time.time >= _nextTargetSearch)
             {
                 _nextTargetSearch = Time.time + 0.5f;
@@ -161,6 +151,8 @@ namespace Il2CppAssets.Scripts.Actors.Enemies
             AchievementTracker.OnEnemyDied(this);
             EnemyManager.Instance?.OnEnemyDied(this);
             if (challenge != null) challenge.EnemyDied(this);
+            var items = MyPlayer.Instance?.inventory.itemInventory.items;
+            if (items != null) foreach (var item in items.Values.ToArray()) item.OnEnemyDied(this);
             ReleaseToPool();
         }
 
@@ -255,6 +247,7 @@ namespace Il2CppAssets.Scripts.Managers
             go.AddComponent<CapsuleCollider>();
             go.AddComponent<MeshRenderer>();
             var enemy = go.AddComponent<Enemy>();
+            enemy.animatedMesh = go.AddComponent<AnimatedMesh>();
             enemy.rb = go.AddComponent<Rigidbody>();
             enemy.enemyData = data;
             enemy.flags = flag;

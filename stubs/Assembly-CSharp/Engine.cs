@@ -16,6 +16,12 @@ namespace UnityEngine
         internal bool Destroyed;
 
         public virtual string name { get => _name; set => _name = value ?? ""; }
+
+        /// <summary>Assets (anything not in a scene) are kept so Resources can find them.</summary>
+        public Object()
+        {
+            if (this is not GameObject && this is not Component) StandIn.Engine.Assets.Add(this);
+        }
         public int GetInstanceID() => _instanceId;
         public override string ToString() => name;
 
@@ -44,7 +50,9 @@ namespace UnityEngine
         /// <summary>Deep-clones a game object's hierarchy; references inside it point at the clones.</summary>
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
 
-        public static T Instantiate<T>(T original, Transform parent) where T : Object
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
+
+        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         {
             var go = original as GameObject ?? (original as Component)?.gameObject
                 ?? throw new System.ArgumentException("Only game objects and components can be instantiated.");
@@ -52,7 +60,7 @@ namespace UnityEngine
             var clone = CloneTree(go, clones);
             clone.name = go.name + "(Clone)";
             foreach (var copy in clones.Values) Remap(copy, clones);
-            if (parent != null) clone.transform.SetParent(parent, false);
+            if (parent != null) clone.transform.SetParent(parent, worldPositionStays);
             return original is GameObject ? (T)(Object)clone : (T)clones[original];
         }
 
@@ -259,7 +267,18 @@ namespace UnityEngine
         public Quaternion localRotation { get => rotation; set => rotation = value; }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 localScale { get; set; } = Vector3.one;
+        public Vector3 lossyScale => parent == null ? localScale : Vector3.Scale(parent.lossyScale, localScale);
         public Vector3 forward => rotation * Vector3.forward;
+
+        public Vector3 TransformPoint(Vector3 position) => this.position + TransformVector(position);
+        public Vector3 InverseTransformPoint(Vector3 position) => InverseTransformVector(position - this.position);
+        public Vector3 TransformVector(Vector3 vector) => rotation * Vector3.Scale(vector, lossyScale);
+        public Vector3 InverseTransformVector(Vector3 vector)
+        {
+            var local = Quaternion.Inverse(rotation) * vector;
+            var scale = lossyScale;
+            return new Vector3(local.x / scale.x, local.y / scale.y, local.z / scale.z);
+        }
 
         public void SetParent(Transform newParent) => SetParent(newParent, true);
         public void SetParent(Transform newParent, bool worldPositionStays)
@@ -310,6 +329,7 @@ namespace UnityEngine
         public override string ToString() => $"({x:0.00}, {y:0.00}, {z:0.00})";
 
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
+        public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
         public static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         public void Normalize() => this = normalized;
         public static Vector3 ClampMagnitude(Vector3 vector, float maxLength) => vector.sqrMagnitude > maxLength * maxLength ? vector.normalized * maxLength : vector;
@@ -355,6 +375,14 @@ namespace UnityEngine
                 return new Vector3(Wrap(ex), Wrap(ey), Wrap(ez));
             }
         }
+        public static Quaternion Inverse(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
+
+        public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(
+            a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
+            a.w * b.y - a.x * b.z + a.y * b.w + a.z * b.x,
+            a.w * b.z + a.x * b.y - a.y * b.x + a.z * b.w,
+            a.w * b.w - a.x * b.x - a.y * b.y - a.z * b.z);
+
         public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
         {
             t = Math.Clamp(t, 0f, 1f);
@@ -514,6 +542,7 @@ namespace StandIn
     public static class Engine
     {
         internal static readonly List<GameObject> GameObjects = new List<GameObject>();
+        internal static readonly List<Object> Assets = new List<Object>();
         internal static readonly List<(MonoBehaviour Owner, Il2CppSystem.Collections.IEnumerator Routine)> Coroutines = new();
         private static readonly Dictionary<string, Action> SceneBuilders = new Dictionary<string, Action>();
         private static readonly Dictionary<(Type, string), MethodInfo> Messages = new Dictionary<(Type, string), MethodInfo>();
@@ -527,6 +556,9 @@ namespace StandIn
         /// <summary>Objects of loaded scenes (and, with includeInactive, inactive ones and prefabs).</summary>
         internal static IEnumerable<T> Find<T>(bool includeInactive) where T : Object
         {
+            if (includeInactive)
+                foreach (var asset in Assets.OfType<T>().ToArray())
+                    if (!asset.Destroyed) yield return asset;
             foreach (var go in GameObjects.ToArray())
             {
                 if (!includeInactive && (!go.activeInHierarchy || !go.scene.isLoaded)) continue;
@@ -553,6 +585,7 @@ namespace StandIn
             }
             foreach (var behaviour in ActiveBehaviours()) Send(behaviour, "FixedUpdate");
             foreach (var behaviour in ActiveBehaviours()) Send(behaviour, "Update");
+            foreach (var system in Find<ParticleSystem>(includeInactive: false).ToArray()) system.Step(Time.deltaTime);
             foreach (var coroutine in Coroutines.ToArray())
             {
                 bool running = coroutine.Owner != null && coroutine.Routine.MoveNext();

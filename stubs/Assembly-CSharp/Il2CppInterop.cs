@@ -32,10 +32,18 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
     /// <summary>A native array of object references.</summary>
     public class Il2CppReferenceArray<T> : Il2CppObjectBase
     {
+        private readonly T[] _items;
+        public Il2CppReferenceArray(T[] items) => _items = items;
+        public int Length => _items.Length;
+        public T this[int index] { get => _items[index]; set => _items[index] = value; }
     }
 
     /// <summary>A native array of values.</summary>
     public class Il2CppStructArray<T> : Il2CppObjectBase
     {
+        private readonly T[] _items;
+        public Il2CppStructArray(long size) => _items = new T[size];
+        public int Length => _items.Length;
+        public T this[int index] { get => _items[index]; set => _items[index] = value; }
     }
 }

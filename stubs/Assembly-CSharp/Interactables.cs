@@ -65,22 +65,6 @@ namespace Il2CppAssets.Scripts.Inventory__Items__Pickups.Interactables
     }
 }
 
-namespace Il2CppAssets.Scripts.Inventory__Items__Pickups.Items
-{
-    public enum EItem { DOUBLE_DARTS, FREQUENCY_UP, GOLDEN_GLOVE, MEAT }
-
-    public class ItemData : Object
-    {
-        public EItem eItem;
-    }
-
-    public class ItemInventory
-    {
-        public readonly List<EItem> items = new List<EItem>();
-        public void AddItem(EItem item) => items.Add(item);
-    }
-}
-
 namespace Il2CppAssets.Scripts.Inventory__Items__Pickups.Chests
 {
     /// <summary>A chest: opening it shows its reward; closing the reward charges the price and removes the chest.</summary>
@@ -131,6 +115,10 @@ namespace Il2Cpp
     {
         public static EffectManager Instance { get; internal set; }
         public GameObject openChestNormal;
+        public Il2CppSystem.Collections.Generic.Dictionary<int, ItemProjectile> activeGhostProjectiles = new Il2CppSystem.Collections.Generic.Dictionary<int, ItemProjectile>();
+        public EffectPlayer electricPlugEffect;
+        public EffectPlayer activeMirrorFx;
+        public EffectPlayer activeZapFx;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SpawnChest(GameObject chest, Vector3 position)

@@ -37,6 +37,8 @@ namespace Il2CppAssets.Scripts.Actors.Player
 
         public bool IsDead() => inventory.playerHealth.dead;
 
+        private void Update() => inventory.weaponInventory.Tick();
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnLevelUp() => EncounterWindows.Instance?.AddEncounter(EEncounter.LevelUp);
 

@@ -6,6 +6,10 @@ using Il2CppAssets.Scripts.Actors.Player;
 using Il2CppAssets.Scripts.Game.Spawning.New;
 using Il2CppAssets.Scripts.Inventory__Items__Pickups.Chests;
 using Il2CppAssets.Scripts.Inventory__Items__Pickups.Pickups;
+using Il2CppAssets.Scripts.Inventory__Items__Pickups.Weapons;
+using Il2CppAssets.Scripts.Inventory__Items__Pickups.Weapons.Attacks;
+using Il2CppAssets.Scripts.Inventory__Items__Pickups.Weapons.Projectiles;
+using Il2CppAssets.Scripts.Objects.Pooling;
 using Il2CppAssets.Scripts.Managers;
 using Il2CppAssets.Scripts.UI.HUD;
 using Il2CppAssets.Scripts.UI.InGame.Levelup;
@@ -23,6 +27,7 @@ namespace StandIn
         public const int ObjectLayer = 9;
 
         private static readonly List<GameObject> Prefabs = new List<GameObject>();
+        private static readonly List<WeaponData> Weapons = new List<WeaponData>();
         private static PlayerInventory _runInventory;
 
         /// <summary>Makes the prefabs, registers the scenes and opens the main menu.</summary>
@@ -40,7 +45,14 @@ namespace StandIn
 
         public static GameObject Scenery => Prefabs.First(p => p.name == "Rock");
 
-        internal static void NewRun() => _runInventory = new PlayerInventory();
+        public static WeaponData Weapon(EWeapon kind) => Weapons.First(w => w.eWeapon == kind);
+
+        /// <summary>Every run starts with a fresh inventory holding a sword.</summary>
+        internal static void NewRun()
+        {
+            _runInventory = new PlayerInventory();
+            _runInventory.weaponInventory.AddWeapon(Weapon(EWeapon.SWORD), new Il2CppSystem.Collections.Generic.List<StatModifier>());
+        }
 
         /// <summary>Prefabs are made before any scene exists, so they belong to none.</summary>
         private static void MakePrefabs()
@@ -66,6 +78,61 @@ namespace StandIn
             var rock = Make<BoxCollider>("Rock");
             rock.layer = ObjectLayer;
             rock.GetComponent<BoxCollider>().isTrigger = false;
+            MakeWeapons();
+            MakeEffect<ItemProjectile>("Soul");
+            MakeEffect<EffectPlayer>("Lightning Strike");
+            MakeEffect<ChainLightning>("Chain Lightning").AddComponent<LineRenderer>().materials = new[] { Material(new Color(0.6f, 0.8f, 1f)) };
+        }
+
+        private static Shader _standard;
+
+        /// <summary>A material of the standard shader: colour, main texture, emission and smoothness.</summary>
+        private static Material Material(Color color)
+        {
+            if (_standard == null)
+            {
+                _standard = new Shader { name = "Standard" };
+                _standard.properties.Add(("_Color", UnityEngine.Rendering.ShaderPropertyType.Color));
+                _standard.properties.Add(("_MainTex", UnityEngine.Rendering.ShaderPropertyType.Texture));
+                _standard.properties.Add(("_EmissionColor", UnityEngine.Rendering.ShaderPropertyType.Color));
+                _standard.properties.Add(("_Glossiness", UnityEngine.Rendering.ShaderPropertyType.Range));
+            }
+            var material = new Material { name = "Standard " + color.r, shader = _standard };
+            material.SetColor("_Color", color);
+            material.SetTexture("_MainTex", new Texture2D { name = "White", width = 4, height = 4 });
+            return material;
+        }
+
+        /// <summary>A prefab with a particle effect and a renderer.</summary>
+        private static GameObject MakeEffect<T>(string name) where T : Component
+        {
+            var prefab = new GameObject(name);
+            prefab.AddComponent<MeshRenderer>().materials = new[] { Material(new Color(1f, 0.9f, 0.4f)) };
+            var particles = prefab.AddComponent<ParticleSystem>();
+            var component = prefab.AddComponent(typeof(T));
+            if (component is EffectPlayer effect) effect.ps = particles;
+            Prefabs.Add(prefab);
+            return prefab;
+        }
+
+        /// <summary>Each weapon: an attack prefab that fires a projectile prefab with a mesh and a trail.</summary>
+        private static void MakeWeapons()
+        {
+            foreach (var (kind, color) in new[] { (EWeapon.KNIFE, new Color(0.8f, 0.8f, 0.9f)), (EWeapon.SWORD, new Color(0.9f, 0.5f, 0.2f)), (EWeapon.BOW, new Color(0.3f, 0.8f, 0.3f)) })
+            {
+                string name = kind.ToString()[0] + kind.ToString()[1..].ToLowerInvariant();
+                var projectile = new GameObject(name + " Projectile");
+                projectile.AddComponent<ProjectileBase>();
+                projectile.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = name + " Mesh", vertexCount = 24 };
+                projectile.AddComponent<MeshRenderer>().materials = new[] { Material(color) };
+                projectile.AddComponent<TrailRenderer>().materials = new[] { Material(color) };
+                var attack = new GameObject(name + " Attack");
+                attack.AddComponent<WeaponAttack>().prefabProjectile = projectile;
+                attack.AddComponent<MeshRenderer>().materials = new[] { Material(color) };
+                Prefabs.Add(projectile);
+                Prefabs.Add(attack);
+                Weapons.Add(new WeaponData { name = name, eWeapon = kind, damage = 5f + (int)kind, attack = attack });
+            }
         }
 
         private static void BuildMainMenu()
@@ -91,6 +158,11 @@ namespace StandIn
             PickupManager.Instance = Add<PickupManager>("Pickup Manager");
             EffectManager.Instance = Add<EffectManager>("Effect Manager");
             EffectManager.Instance.openChestNormal = Prefab<OpenChest>();
+            var pool = Add<PoolManager>("Pool Manager");
+            PoolManager.Instance = pool;
+            pool.soulPrefab = Prefab<ItemProjectile>();
+            pool.lightningStrikePrefab = Prefab<EffectPlayer>();
+            pool.chainLightningFx = Prefab<ChainLightning>();
             BuildWindows();
             BuildPlayer();
 

@@ -24,4 +24,15 @@ internal static class NativeCosmeticAssets
     internal static UnityEngine.Mesh? ResolveMesh(int key) => key != 0 && Meshes.TryGetValue(key, out var m) && m != null ? m : null;
     internal static UnityEngine.Texture? ResolveTexture(int key) => key != 0 && Textures.TryGetValue(key, out var t) && t != null ? t : null;
     internal static void Clear() { Meshes.Clear(); Textures.Clear(); _nextScan = 0; }
+    /// <summary>
+    /// Catalogs the meshes and textures loaded here, by key, at most every 2 s; Clear makes the
+    /// next call scan at once.
+    /// </summary>
+    internal static void Refresh()
+    {
+        if (Time.unscaledTime < _nextScan) return;
+        _nextScan = Time.unscaledTime + 2f;
+        foreach (var mesh in Resources.FindObjectsOfTypeAll<UnityEngine.Mesh>()) if (MeshKey(mesh) is int key and not 0) Meshes[key] = mesh;
+        foreach (var texture in Resources.FindObjectsOfTypeAll<UnityEngine.Texture>()) if (TextureKey(texture) is int key and not 0) Textures[key] = texture;
+    }
 }
