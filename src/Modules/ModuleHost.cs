@@ -1,5 +1,6 @@
 using Multibonk.Net;
 using Multibonk.Modules.CombatVisuals;
+using Multibonk.Modules.Control;
 using Multibonk.Modules.DedicatedHost;
 using Multibonk.Modules.Diagnostics;
 using Multibonk.Modules.Enemies;
@@ -99,6 +100,7 @@ public static class ModuleHost
         CombatVisuals = Add(new CombatVisualSyncModule());
         Add(new SharedRewardSyncModule());
         Add(new StateDigestModule());
+        Add(new GameControlModule());
         DedicatedHost = Add(new DedicatedHostModule());
         ModuleInstallation.InstallAll(Modules, Net.Net.Handlers);
         Net.Net.OnSessionStarted += isHost => { foreach (var module in Modules) module.OnSessionStart(isHost); };

@@ -6,14 +6,17 @@ using UnityEngine;
 namespace Il2Cpp
 {
     /// <summary>Summons the stage boss; once every boss it summoned is dead, its reward portal appears.</summary>
-    public class InteractableBossSpawner : MonoBehaviour
+    public class InteractableBossSpawner : BaseInteractable
     {
         public Il2CppSystem.Collections.Generic.List<Enemy> bossEnemies;
         public int numBossesDefeated;
         public GameObject portal;
         public bool activated;
 
-        public bool Interact()
+        /// <summary>Once activated, the portal may appear when no summoned boss is left.</summary>
+        public bool CanSpawnPortal() => activated && (bossEnemies == null || bossEnemies.Count == 0);
+
+        public override bool Interact()
         {
             if (activated) return false;
             activated = true;
@@ -35,11 +38,11 @@ namespace Il2Cpp
     }
 
     /// <summary>On the final stage: starts the final fight.</summary>
-    public class InteractableBossSpawnerFinal : MonoBehaviour
+    public class InteractableBossSpawnerFinal : BaseInteractable
     {
         public bool activated;
 
-        public bool Interact()
+        public override bool Interact()
         {
             if (activated) return false;
             activated = true;
@@ -49,9 +52,9 @@ namespace Il2Cpp
     }
 
     /// <summary>Takes the run to the next stage; the last regular stage leads to the final stage.</summary>
-    public class InteractablePortal : MonoBehaviour
+    public class InteractablePortal : BaseInteractable
     {
-        public bool Interact()
+        public override bool Interact()
         {
             if (MapController.IsLastStage()) MapController.LoadFinalStage();
             else MapController.LoadNextStage();
@@ -60,9 +63,9 @@ namespace Il2Cpp
     }
 
     /// <summary>The way out after the final boss: using it wins the run.</summary>
-    public class InteractablePortalFinal : MonoBehaviour
+    public class InteractablePortalFinal : BaseInteractable
     {
-        public bool Interact()
+        public override bool Interact()
         {
             if (GameManager.Instance == null || GameManager.Instance.isGameOver) return false;
             GameManager.Instance.OnVictory();

@@ -74,6 +74,9 @@ namespace Il2CppAssets.Scripts.Actors.Enemies
         public bool IsDeadOrDyingNextFrame() => deathFunctionCalled || isDyingNextFrame;
         public void Freeze() => _frozen = true;
         public void MakeInvulnerable(bool invulnerable) => isInvulnerable = invulnerable;
+
+        /// <summary>Kills outright, through the native death.</summary>
+        public void Kill(string source) => EnemyDied(new DamageContainer(0f, source) { damage = hp, enemy = this });
         public void DisableSpecialAttacks() => _specialAttacks = false;
 
         private void Update()
@@ -147,7 +150,7 @@ namespace Il2CppAssets.Scripts.Actors.Enemies
         {
             if (deathFunctionCalled) return;
             deathFunctionCalled = true;
-            TrackStats.OnEnemyDied(this);
+            TrackStats.OnEnemyDied(this, dc);
             AchievementTracker.OnEnemyDied(this);
             EnemyManager.Instance?.OnEnemyDied(this);
             if (challenge != null) challenge.EnemyDied(this);
@@ -279,17 +282,30 @@ namespace Il2CppAssets.Scripts.Managers
 
 namespace Il2CppAssets.Scripts.Game.Spawning.New
 {
-    /// <summary>The stage's timeline: each event starts a wave; the boss and the final swarm come on demand.</summary>
+    /// <summary>
+    /// The stage's timeline: each event starts a wave at its minute; when the stage time is up the
+    /// final swarm comes. The stage boss comes on demand.
+    /// </summary>
     public class SummonerController : MonoBehaviour
     {
-        /// <summary>Seconds into the stage at which each timeline event starts.</summary>
-        public float[] eventTimes = { 5f, 60f, 120f, 180f };
-        public int nextEvent;
+        public Timelines.Timeline timeline = new Timelines.Timeline();
+        public int currentTimelineEvent = -1;
+        public bool isFinalSwarmStarted;
+        public bool isFinalBossDead;
+
+        public float GetMaxTimeLength() => timeline.events.Count == 0 ? 0f : timeline.events.Max(e => (e.timeMinutes + e.duration) * 60f);
 
         private void Update()
         {
-            while (nextEvent < eventTimes.Length && MyTime.stageTimer >= eventTimes[nextEvent])
-                StartEvent(nextEvent++);
+            if (!Il2Cpp.GameManager.Instance.IsPlaying()) return;
+            while (currentTimelineEvent + 1 < timeline.events.Count && MyTime.stageTimer >= timeline.events[currentTimelineEvent + 1].timeMinutes * 60f)
+                StartEvent(++currentTimelineEvent);
+            if (!isFinalSwarmStarted && MyTime.stageTimer >= Il2Cpp.GameManager.Instance.GetStageTimeMax())
+            {
+                isFinalSwarmStarted = true;
+                StartFinalSwarm();
+            }
+            if (isFinalSwarmStarted) MyTime.finalSwarmTimer += MyTime.deltaTime;
         }
 
         /// <summary>Spawns the event's wave: a few enemies of one kind.</summary>
@@ -305,7 +321,7 @@ namespace Il2CppAssets.Scripts.Game.Spawning.New
         public void StartFinalSwarm()
         {
             for (int i = 0; i < 10; i++)
-                EnemyManager.Instance.SpawnEnemy(EnemyManager.Catalog[i % 3], eventTimes.Length + 1, true, EEnemyFlag.Wave, false);
+                EnemyManager.Instance.SpawnEnemy(EnemyManager.Catalog[i % 3], timeline.events.Count + 1, true, EEnemyFlag.Wave, false);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -318,20 +334,74 @@ namespace Il2CppAssets.Scripts.Game.Spawning.New
     }
 }
 
+namespace Il2CppAssets.Scripts.Game.Spawning.New.Timelines
+{
+    public enum ETimelineEvent { Wave, Elite, Swarm }
+
+    public class TimelineEvent
+    {
+        public ETimelineEvent eTimelineEvent;
+        public float timeMinutes;
+        public float duration;
+    }
+
+    /// <summary>The waves of a stage, by minute.</summary>
+    public class Timeline
+    {
+        public Il2CppSystem.Collections.Generic.List<TimelineEvent> events = new Il2CppSystem.Collections.Generic.List<TimelineEvent>
+        {
+            new TimelineEvent { eTimelineEvent = ETimelineEvent.Wave, timeMinutes = 0.1f, duration = 1f },
+            new TimelineEvent { eTimelineEvent = ETimelineEvent.Wave, timeMinutes = 1f, duration = 1f },
+            new TimelineEvent { eTimelineEvent = ETimelineEvent.Elite, timeMinutes = 2f, duration = 1f },
+            new TimelineEvent { eTimelineEvent = ETimelineEvent.Swarm, timeMinutes = 3f, duration = 2f },
+        };
+    }
+}
+
 namespace Il2CppAssets.Scripts.Saves___Serialization.Progression.Stats
 {
-    public enum EMyStat { TotalKills, ENEMIES, RUNS, DamageDealt }
+    public enum EMyStat { TotalKills, ENEMIES, ENEMIES_KILLED, RUNS, RUNS_LOST_WITHOUT_DAMAGE_TAKEN, DamageDealt }
 
-    /// <summary>The run's tallies.</summary>
+    public class DamageSource
+    {
+        public float damage;
+    }
+
+    /// <summary>The run's tallies, by stat key; the kills of each damage source count under their own key.</summary>
     public static class RunStats
     {
-        private static readonly Dictionary<EMyStat, int> Stats = new Dictionary<EMyStat, int>();
+        private static readonly Dictionary<string, int> Stats = new Dictionary<string, int>();
+        public static Il2CppSystem.Collections.Generic.Dictionary<string, DamageSource> damageSources = new Il2CppSystem.Collections.Generic.Dictionary<string, DamageSource>();
 
-        public static int GetStat(EMyStat stat) => Stats.TryGetValue(stat, out var value) ? value : 0;
-        internal static void Add(EMyStat stat, int amount) => Stats[stat] = GetStat(stat) + amount;
+        public static int GetStat(EMyStat stat) => GetStat(TrackStats.GetStatString(stat));
+        public static int GetStat(string key) => Stats.TryGetValue(key, out var value) ? value : 0;
+        internal static void Add(string key, int amount)
+        {
+            Stats[key] = GetStat(key) + amount;
+            MyStats.Add(key, amount);
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void OnEnemyDamaged(Enemy enemy, DamageContainer dc) => Add(EMyStat.DamageDealt, (int)dc.damage);
+        public static void OnEnemyDamaged(Enemy enemy, DamageContainer dc)
+        {
+            Add(TrackStats.GetStatString(EMyStat.DamageDealt), (int)dc.damage);
+            if (!damageSources.TryGetValue(dc.damageSource ?? "", out var source)) damageSources[dc.damageSource ?? ""] = source = new DamageSource();
+            source.damage += dc.damage;
+        }
+    }
+
+    /// <summary>The profile's lasting tallies.</summary>
+    public static class MyStats
+    {
+        private static readonly Dictionary<string, int> Stats = new Dictionary<string, int>();
+        public static int GetStat(string key) => Stats.TryGetValue(key, out var value) ? value : 0;
+        internal static void Add(string key, int amount) => Stats[key] = GetStat(key) + amount;
+    }
+
+    public static class StatTrackingUtility
+    {
+        /// <summary>The stat key of the kills made by a damage source.</summary>
+        public static string GetKeyKillsSource(DamageContainer dc) => "kills_" + (dc.damageSource ?? "");
     }
 
     /// <summary>The profile's kill and damage counters.</summary>
@@ -340,11 +410,15 @@ namespace Il2CppAssets.Scripts.Saves___Serialization.Progression.Stats
         public static int kills;
         public static float damage;
 
+        public static string GetStatString(EMyStat stat) => stat.ToString().ToLowerInvariant();
+
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void OnEnemyDied(Enemy enemy)
+        public static void OnEnemyDied(Enemy enemy, DamageContainer dc)
         {
             kills++;
-            RunStats.Add(EMyStat.TotalKills, 1);
+            RunStats.Add(GetStatString(EMyStat.TotalKills), 1);
+            RunStats.Add(GetStatString(EMyStat.ENEMIES_KILLED), 1);
+            if (dc != null) RunStats.Add(StatTrackingUtility.GetKeyKillsSource(dc), 1);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -428,6 +428,21 @@ namespace UnityEngine
         public static void Label(Rect position, string text) => Drawn.Add(text ?? "");
     }
 
+    public static class QualitySettings
+    {
+        public static int vSyncCount { get; set; } = 1;
+    }
+
+    public class Camera : Behaviour
+    {
+        public static Camera main => Object.FindObjectOfType<Camera>();
+    }
+
+    public class CanvasGroup : Behaviour
+    {
+        public float alpha = 1f;
+    }
+
     public static class Application
     {
         public static bool runInBackground { get; set; }

@@ -11,6 +11,7 @@ namespace Il2CppAssets.Scripts.Utility
         /// <summary>The game's frame time; 0 while paused.</summary>
         public static float deltaTime;
         public static float stageTimer;
+        public static float finalSwarmTimer;
         public static float runTimer;
         public static float timeScale { get; private set; } = 1f;
         private static float _scaleUntil = -1f;
@@ -57,7 +58,7 @@ namespace Il2CppAssets.Scripts.Utility
 
         internal static void NewRun()
         {
-            stageTimer = runTimer = 0f;
+            stageTimer = runTimer = finalSwarmTimer = 0f;
             paused = false;
             ResetTimeScale();
         }

@@ -16,6 +16,9 @@ namespace Il2CppInterop.Runtime.InteropTypes
 
         public T TryCast<T>() where T : Il2CppObjectBase => this as T;
 
+        /// <summary>The object's type in the game runtime.</summary>
+        public Il2CppSystem.Type GetIl2CppType() => new Il2CppSystem.Type(GetType());
+
         public T Cast<T>() where T : Il2CppObjectBase
             => this as T ?? throw new InvalidCastException($"{GetType().Name} is not a {typeof(T).Name}.");
     }

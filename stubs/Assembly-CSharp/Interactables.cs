@@ -16,6 +16,7 @@ using Il2CppAssets.Scripts.UI.InGame.Levelup;
 using Il2CppAssets.Scripts.UI.InGame.Rewards;
 using UnityEngine;
 using Object = UnityEngine.Object;
+using Random = UnityEngine.Random;
 
 namespace Il2CppAssets.Scripts.Inventory__Items__Pickups.GoldAndMoney
 {
@@ -28,6 +29,9 @@ namespace Il2CppAssets.Scripts.Inventory__Items__Pickups.GoldAndMoney
         public static float chestPriceIncrease;
 
         public static int GetChestPrice() => BaseChestPrice + (int)chestPriceIncrease;
+
+        /// <summary>Drops gold on the ground.</summary>
+        public static void SpawnMoney(int amount, Vector3 position) => PickupManager.Instance.SpawnPickup(EPickup.Gold, position, amount, false, 0f);
 
         public static void IncreaseChestPrice()
         {
@@ -68,14 +72,14 @@ namespace Il2CppAssets.Scripts.Inventory__Items__Pickups.Interactables
 namespace Il2CppAssets.Scripts.Inventory__Items__Pickups.Chests
 {
     /// <summary>A chest: opening it shows its reward; closing the reward charges the price and removes the chest.</summary>
-    public class InteractableChest : MonoBehaviour
+    public class InteractableChest : Il2Cpp.BaseInteractable
     {
         public EChest chestType;
         private bool _opened;
 
         public int Price => chestType == EChest.Free ? 0 : MoneyUtility.GetChestPrice();
 
-        public bool Interact()
+        public override bool Interact()
         {
             var inventory = MyPlayer.Instance?.inventory;
             if (_opened || inventory == null || inventory.goldInt < Price) return false;
@@ -129,12 +133,19 @@ namespace Il2Cpp
         }
     }
 
+    /// <summary>Anything the player can use.</summary>
+    public class BaseInteractable : MonoBehaviour
+    {
+        public virtual bool Interact() => false;
+    }
+
     /// <summary>A shrine is used once; what it does depends on its kind.</summary>
-    public abstract class InteractableShrine : MonoBehaviour
+    public abstract class InteractableShrine : BaseInteractable
     {
         public bool done;
 
-        public bool Interact()
+        /// <summary>Each kind declares its own Interact, which uses the shrine the first time only.</summary>
+        protected bool UseOnce()
         {
             if (done) return false;
             done = true;
@@ -148,24 +159,32 @@ namespace Il2Cpp
     /// <summary>Offers a trade of stats.</summary>
     public class InteractableShrineBalance : InteractableShrine
     {
+        public override bool Interact() => UseOnce();
+
         protected override void Use() => EncounterWindows.Instance.AddEncounter(EEncounter.ShrineBalance);
     }
 
     /// <summary>Offers a blessing.</summary>
     public class InteractableShrineMoai : InteractableShrine
     {
+        public override bool Interact() => UseOnce();
+
         protected override void Use() => EncounterWindows.Instance.AddEncounter(EEncounter.ShrineMoai);
     }
 
     /// <summary>Raises the curse count: bosses get stronger.</summary>
     public class InteractableShrineCursed : InteractableShrine
     {
+        public override bool Interact() => UseOnce();
+
         protected override void Use() => GameManager.Instance.bossCurses++;
     }
 
     /// <summary>Pulls every pickup of the stage to the player.</summary>
     public class InteractableShrineMagnet : InteractableShrine
     {
+        public override bool Interact() => UseOnce();
+
         protected override void Use()
         {
             foreach (var pickup in PickupManager.Instance.pickups)
@@ -194,6 +213,8 @@ namespace Il2Cpp
     /// <summary>More xp for the rest of the run.</summary>
     public class InteractableShrineGreed : InteractableShrine
     {
+        public override bool Interact() => UseOnce();
+
         public StatEffect statEffect = new StatEffect { statModifier = new StatModifier { stat = EStat.ExperienceMultiplier, value = 0.5f } };
 
         protected override void Use() => statEffect.ApplyEffect();
@@ -202,6 +223,8 @@ namespace Il2Cpp
     /// <summary>Summons a group of enemies; when all are dead it gives a reward chest and goes away.</summary>
     public class InteractableShrineChallenge : InteractableShrine
     {
+        public override bool Interact() => UseOnce();
+
         public Il2CppSystem.Collections.Generic.List<Enemy> enemies;
         public bool hasGivenReward;
 
@@ -232,16 +255,23 @@ namespace Il2Cpp
     }
 
     /// <summary>Turns an item into another for a price, over a short cook.</summary>
-    public class InteractableMicrowave : MonoBehaviour
+    public enum ERarity { Common, Rare, Epic, Legendary }
+
+    public class InteractableMicrowave : BaseInteractable
     {
         public int price = 15;
         public bool cooking;
+        public ERarity rarity = ERarity.Common;
+        public int usesLeft = 3;
+        public bool hasItem;
+        public EItem newItem;
 
+        public bool isCooking => cooking;
         public int GetPrice() => price;
 
-        public bool Interact()
+        public override bool Interact()
         {
-            if (cooking) return false;
+            if (cooking || usesLeft <= 0) return false;
             EncounterWindows.Instance.microwaveWindow.microwave = this;
             EncounterWindows.Instance.AddEncounter(EEncounter.Microwave);
             return true;
@@ -251,6 +281,7 @@ namespace Il2Cpp
         public void UseMicrowave(EItem item)
         {
             cooking = true;
+            usesLeft--;
             StartCoroutine(new _CookItem_d__36(this, item));
         }
 
@@ -281,24 +312,55 @@ namespace Il2Cpp
                     default:
                         inventory?.itemInventory.AddItem(itemToCreate);
                         __4__this.cooking = false;
+                        __4__this.hasItem = true;
+                        __4__this.newItem = itemToCreate;
                         return false;
                 }
             }
         }
     }
 
-    /// <summary>The offers of a level-up or of the merchant.</summary>
+    /// <summary>The offers of a level-up or of the merchant, in the window that shows them.</summary>
     public class UpgradePicker : MonoBehaviour
     {
         public UpgradeButton[] buttons = Array.Empty<UpgradeButton>();
+        public Il2CppAssets.Scripts.UI.InGame.Rewards.BaseEncounterWindow window;
+        public float openedAtTime;
+        /// <summary>Offers can't be bought until the banish cooldown after opening is over.</summary>
         public float banishCooldownOverAtTime;
+
+        /// <summary>Shows new offers: stat upgrades, or items for a price.</summary>
+        internal void Offer(bool items)
+        {
+            foreach (var old in buttons) if (old != null) Destroy(old.gameObject);
+            openedAtTime = Time.time;
+            banishCooldownOverAtTime = items ? Time.time + 0.5f : 0f;
+            buttons = Enumerable.Range(0, 3).Select(i =>
+            {
+                var button = new GameObject(items ? "Item Offer" : "Upgrade Offer").AddComponent<UpgradeButton>();
+                button.transform.SetParent(transform);
+                button.upgradePicker = this;
+                button.isItem = items;
+                if (items)
+                {
+                    var item = (EItem)Random.Range(0, Enum.GetValues<EItem>().Length);
+                    button.itemData = new ItemData { name = item.ToString(), eItem = item };
+                    button.price = 10 + 5 * i;
+                }
+                else button.statModifier = new StatModifier { stat = (EStat)Random.Range(0, 4), value = 0.1f };
+                return button;
+            }).ToArray();
+        }
+
+        public void StopBanishMode() => banishCooldownOverAtTime = 0f;
     }
 
-    /// <summary>One offer: picking it adds the item and charges its price.</summary>
+    /// <summary>One offer: a stat upgrade closes its window; an item is added and its price charged.</summary>
     public class UpgradeButton : MonoBehaviour
     {
         public UpgradePicker upgradePicker;
         public ItemData itemData;
+        public StatModifier statModifier;
         public bool isItem = true;
         public int price;
         public bool canAfford;
@@ -313,16 +375,43 @@ namespace Il2Cpp
         public void SelectUpgrade()
         {
             var inventory = MyPlayer.Instance?.inventory;
-            if (!canAfford || inventory == null || itemData == null) return;
+            if (inventory == null) return;
+            if (!isItem)
+            {
+                if (statModifier != null) new StatEffect { statModifier = statModifier }.ApplyEffect();
+                upgradePicker?.window?.OnClose();
+                return;
+            }
+            if (!canAfford || itemData == null || (upgradePicker != null && upgradePicker.banishCooldownOverAtTime > Time.time)) return;
             inventory.itemInventory.AddItem(itemData.eItem);
             if (price > 0) inventory.ChangeGold(-price);
             gameObject.SetActive(false);
         }
     }
 
-    /// <summary>Where save files go.</summary>
+    /// <summary>The merchant: using it shows item offers for a price.</summary>
+    public class InteractableShadyGuy : BaseInteractable
+    {
+        public override bool Interact()
+        {
+            EncounterWindows.Instance.AddEncounter(EEncounter.Merchant);
+            return true;
+        }
+    }
+
+    /// <summary>Where save files go, and the save of the profile's stats.</summary>
     public class SaveManager : MonoBehaviour
     {
+        public static SaveManager Instance { get; internal set; }
+
+        public void SaveStats()
+        {
+            var folder = GetLocalFolder();
+            System.IO.Directory.CreateDirectory(folder);
+            System.IO.File.WriteAllText(System.IO.Path.Combine(folder, "stats.txt"),
+                $"kills={Il2CppAssets.Scripts.Saves___Serialization.Progression.Stats.TrackStats.kills}\n");
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public string GetCloudFolder() => System.IO.Path.Combine(Application.persistentDataPath, "Cloud");
 

@@ -28,6 +28,10 @@ namespace Il2Cpp
         public Il2CppAssets.Scripts.Inventory__Items__Pickups.Items.ItemInventory itemInventory = new Il2CppAssets.Scripts.Inventory__Items__Pickups.Items.ItemInventory();
         public float gold;
         public int goldInt;
+        /// <summary>XP picked up and not yet counted.</summary>
+        public int pendingXp;
+
+        public void AddXp(int amount) => playerXp.AddXp(amount);
 
         public int GetCharacterLevel() => playerXp.level;
 
@@ -137,6 +141,8 @@ namespace Il2CppAssets.Scripts.Actors.Player
     /// <summary>The local player's health: damage lowers it and the player dies at 0.</summary>
     public class PlayerHealth
     {
+        /// <summary>No player's max health goes above this.</summary>
+        public static float maxMaxHp = 1000f;
         public float hp = 100f;
         public float maxHp = 100f;
         public bool dead;

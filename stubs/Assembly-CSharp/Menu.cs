@@ -62,6 +62,13 @@ namespace Il2Cpp
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void StartMap() => MapController.StartNewMap(runConfig);
+
+        /// <summary>Straight to the final fight, for testing.</summary>
+        public void StartBossFightTest()
+        {
+            MapController.runConfig = runConfig;
+            MapController.TestFinalBoss();
+        }
     }
 
     public class MainMenu : MonoBehaviour

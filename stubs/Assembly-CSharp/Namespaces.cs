@@ -30,3 +30,5 @@ namespace Il2CppAssets.Scripts.Game.Spawning { internal static class ImportedNam
 namespace Il2CppAssets.Scripts.Inventory__Items__Pickups { internal static class ImportedNamespace { } }
 namespace Il2CppAssets.Scripts.Inventory__Items__Pickups.Items { internal static class ImportedNamespace { } }
 namespace Il2CppInventory__Items__Pickups { internal static class ImportedNamespace { } }
+namespace Il2CppAssets.Scripts.Inventory__Items__Pickups.Stats { internal static class ImportedNamespace { } }
+namespace Il2CppAssets.Scripts.UI.InGame.FullMap { internal static class ImportedNamespace { } }

@@ -13,6 +13,7 @@ namespace Il2CppAssets.Scripts.Inventory__Items__Pickups.Pickups
     public class Pickup : MonoBehaviour
     {
         public EPickup ePickup;
+        public bool pickedUp;
         private int _value;
 
         public int GetValue() => _value;
@@ -30,6 +31,7 @@ namespace Il2CppAssets.Scripts.Inventory__Items__Pickups.Pickups
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ApplyPickup()
         {
+            pickedUp = true;
             var inventory = MyPlayer.Instance?.inventory;
             if (inventory != null)
             {
@@ -50,7 +52,7 @@ namespace Il2CppAssets.Scripts.Inventory__Items__Pickups.Pickups
         public readonly List<Pickup> pickups = new List<Pickup>();
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public Pickup SpawnPickup(EPickup ePickup, Vector3 position, int value, bool magnet, float delay)
+        public Pickup SpawnPickup(EPickup ePickup, Vector3 position, int value, bool magnet, float delay = 0f)
         {
             var go = new GameObject(ePickup + " pickup");
             go.transform.position = position + hoverHeight;

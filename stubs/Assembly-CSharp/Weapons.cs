@@ -195,6 +195,8 @@ namespace Il2CppAssets.Scripts.Inventory__Items__Pickups.Items
     public class ItemData : Object
     {
         public EItem eItem;
+        public bool inItemPool = true;
+        public Il2Cpp.ERarity rarity;
     }
 
     /// <summary>An owned item; reacts to kills.</summary>
@@ -210,9 +212,11 @@ namespace Il2CppAssets.Scripts.Inventory__Items__Pickups.Items
     {
         public readonly Il2CppSystem.Collections.Generic.Dictionary<EItem, ItemBase> items = new Il2CppSystem.Collections.Generic.Dictionary<EItem, ItemBase>();
 
-        public void AddItem(EItem item)
+        public void AddItem(EItem item) => AddItem(item, 1);
+
+        public void AddItem(EItem item, int amount)
         {
-            if (items.TryGetValue(item, out var owned)) { owned.amount++; return; }
+            if (items.TryGetValue(item, out var owned)) { owned.amount += amount; return; }
             ItemBase made = item switch
             {
                 EItem.SOUL_HARVESTER => new Il2CppAssets.Scripts.Inventory__Items__Pickups.Items.ItemImplementations.ItemSoulHarvester(),
@@ -222,7 +226,16 @@ namespace Il2CppAssets.Scripts.Inventory__Items__Pickups.Items
                 _ => new Il2CppAssets.Scripts.Inventory__Items__Pickups.Items.ItemImplementations.ItemStat(),
             };
             made.eItem = item;
+            made.amount = amount;
             items[item] = made;
+        }
+
+        public ItemBase GetItem(EItem item) => items.TryGetValue(item, out var owned) ? owned : null;
+
+        public void RemoveItem(EItem item, bool all)
+        {
+            if (!items.TryGetValue(item, out var owned)) return;
+            if (all || --owned.amount <= 0) items.Remove(item);
         }
 
         public int GetAmount(EItem item) => items.TryGetValue(item, out var owned) ? owned.amount : 0;
@@ -292,6 +305,30 @@ namespace Il2Cpp
     public class ToxicBarrelEffect : MonoBehaviour
     {
         public EffectPlayer effectPlayer;
+    }
+}
+
+namespace Il2Cpp
+{
+    /// <summary>The game's asset catalog: weapons and items.</summary>
+    public class DataManager
+    {
+        public static DataManager Instance { get; } = new DataManager();
+        public Il2CppSystem.Collections.Generic.List<ItemData> unsortedItems = new Il2CppSystem.Collections.Generic.List<ItemData>();
+
+        private DataManager()
+        {
+            foreach (var item in Enum.GetValues<EItem>())
+                unsortedItems.Add(new ItemData { name = item.ToString(), eItem = item, rarity = (ERarity)((int)item % 2) });
+        }
+
+        public WeaponData GetWeapon(EWeapon weapon) => Resources.FindObjectsOfTypeAll<WeaponData>().FirstOrDefault(w => w.eWeapon == weapon);
+    }
+
+    /// <summary>The auras of the weapons that attack around the player.</summary>
+    public class AuraAttacks : MonoBehaviour
+    {
+        public Il2CppSystem.Collections.Generic.Dictionary<EWeapon, Il2CppAssets.Scripts.Game.Combat.ConstantAttacks.ConstantAttack> auras = new Il2CppSystem.Collections.Generic.Dictionary<EWeapon, Il2CppAssets.Scripts.Game.Combat.ConstantAttacks.ConstantAttack>();
     }
 }
 

@@ -44,6 +44,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using Component = UnityEngine.Component;
 using Object = UnityEngine.Object;
+using Player = Il2CppAssets.Scripts.Actors.Player;
 
 namespace Multibonk.Modules.Control;
 
@@ -1317,7 +1318,7 @@ public sealed class GameControlModule : IModule
             {
                 if (shown++ >= 64) break;
                 var p = entry.Position;
-                sb.Append($"{{\"id\":{entry.Id},\"pos\":[{F(p.x)},{F(p.y)},{F(p.z)}],\"animationPaused\":{(entry.AnimationPaused ? "true" : "false")},\"animationTick\":{entry.AnimationTick}}},");
+                sb.Append($"{{\"id\":{entry.HostId},\"pos\":[{F(p.x)},{F(p.y)},{F(p.z)}],\"animationPaused\":{(entry.Paused ? "true" : "false")},\"animationTick\":{entry.MeshTick}}},");
             }
         }
         catch { }
@@ -1359,7 +1360,7 @@ public sealed class GameControlModule : IModule
                 .OrderBy(e => (e.Position - origin).sqrMagnitude).Take(64))
             {
                 if (shown++ >= 64) break;
-                sb.Append($"{{\"id\":{enemy.Id},\"pos\":[{F(enemy.Position.x)},{F(enemy.Position.y)},{F(enemy.Position.z)}],\"target\":{Quote(enemy.Target)}}},");
+                sb.Append($"{{\"id\":{enemy.HostId},\"pos\":[{F(enemy.Position.x)},{F(enemy.Position.y)},{F(enemy.Position.z)}],\"target\":{Quote(enemy.Target)}}},");
             }
         }
         catch { }
