@@ -28,7 +28,18 @@ public sealed class Mod : MelonMod
         ModuleHost.Tick();
     }
 
-    public override void OnGUI() => GUI.Label(new Rect(10, 10, 900, 24), Log.LastStatus);
+    /// <summary>The status line, and under it who the players are waiting for.</summary>
+    public override void OnGUI()
+    {
+        GUI.Label(new Rect(10, 10, 900, 24), Log.LastStatus);
+        float y = 34;
+        foreach (var waiting in new[] { ModuleHost.RunState.LevelUpOverlayText(), ModuleHost.RewardChoices.OverlayText() })
+        {
+            if (string.IsNullOrEmpty(waiting)) continue;
+            GUI.Label(new Rect(10, y, 900, 24), waiting);
+            y += 24;
+        }
+    }
 
     public override void OnApplicationQuit() => Net.Net.StopAll();
 

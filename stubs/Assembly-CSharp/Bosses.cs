@@ -51,14 +51,24 @@ namespace Il2Cpp
         }
     }
 
-    /// <summary>Takes the run to the next stage; the last regular stage leads to the final stage.</summary>
+    /// <summary>Takes the run to the next stage once the player has gone through; the last regular stage leads to the final stage.</summary>
     public class InteractablePortal : BaseInteractable
     {
+        private bool _entered;
+
         public override bool Interact()
         {
+            if (_entered) return false;
+            _entered = true;
+            return true;
+        }
+
+        private void Update()
+        {
+            if (!_entered) return;
+            _entered = false;
             if (MapController.IsLastStage()) MapController.LoadFinalStage();
             else MapController.LoadNextStage();
-            return true;
         }
     }
 

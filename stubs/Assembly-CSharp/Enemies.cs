@@ -38,6 +38,7 @@ namespace Il2CppAssets.Scripts.Actors.Enemies
         private const float ContactCooldown = 1f;
         private const float TeleportRange = 60f;
         private const float DespawnRange = 200f;
+        private const float DeathSeconds = 0.3f;
 
         public EnemyData enemyData;
         public EEnemyFlag flags;
@@ -79,9 +80,19 @@ namespace Il2CppAssets.Scripts.Actors.Enemies
         public void Kill(string source) => EnemyDied(new DamageContainer(0f, source) { damage = hp, enemy = this });
         public void DisableSpecialAttacks() => _specialAttacks = false;
 
+        private float _releaseAt = float.MaxValue;
+
         private void Update()
         {
-            if (IsDeadOrDyingNextFrame() || MyTime.paused) return;
+            if (deathFunctionCalled)
+            {
+                // The body goes back to the pool once its death has played out.
+                if (Time.time < _releaseAt) return;
+                _releaseAt = float.MaxValue;
+                ReleaseToPool();
+                return;
+            }
+            if (isDyingNextFrame || MyTime.paused) return;
             if (Time.time >= _nextTargetSearch)
             {
                 _nextTargetSearch = Time.time + 0.5f;
@@ -91,7 +102,7 @@ namespace Il2CppAssets.Scripts.Actors.Enemies
             float distance = Vector3.Distance(transform.position, followTarget.position);
             if (distance > DespawnRange) { TryDespawn(); return; }
             if (distance > TeleportRange) TryTeleport();
-            transform.position = Vector3.MoveTowards(transform.position, followTarget.position, enemyData.speed * Time.deltaTime);
+            transform.position = Vector3.MoveTowards(transform.position, followTarget.position, enemyData.speed * MyTime.deltaTime);
             var local = MyPlayer.Instance;
             if (local != null && followTarget == local.transform && distance <= ContactRange && Time.time >= _nextContact)
             {
@@ -156,7 +167,7 @@ namespace Il2CppAssets.Scripts.Actors.Enemies
             if (challenge != null) challenge.EnemyDied(this);
             var items = MyPlayer.Instance?.inventory.itemInventory.items;
             if (items != null) foreach (var item in items.Values.ToArray()) item.OnEnemyDied(this);
-            ReleaseToPool();
+            _releaseAt = Time.time + DeathSeconds;
         }
 
         /// <summary>Leaves the world; the enemy counts as gone.</summary>
@@ -328,7 +339,8 @@ namespace Il2CppAssets.Scripts.Game.Spawning.New
         public Il2CppSystem.Collections.Generic.List<Enemy> SpawnStageBoss(Vector3 position)
         {
             var bosses = new Il2CppSystem.Collections.Generic.List<Enemy>();
-            bosses.Add(EnemyManager.Instance.SpawnEnemy(EnemyManager.Catalog[3], position, 0, true, EEnemyFlag.StageBoss, false, 1f));
+            var boss = EnemyManager.Instance.SpawnEnemy(EnemyManager.Catalog[3], position, 0, true, EEnemyFlag.StageBoss, false, 1f);
+            if (boss != null) bosses.Add(boss);
             return bosses;
         }
     }

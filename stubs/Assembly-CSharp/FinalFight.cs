@@ -107,7 +107,7 @@ namespace Il2Cpp
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void FixedUpdate()
         {
-            if (!isFightingFinalBoss || boss == null) return;
+            if (!isFightingFinalBoss || boss == null || MyTime.paused) return;
             if (boss.isInvulnerable && Time.time >= nextHealTime)
             {
                 nextHealTime = Time.time + 5f;

@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace Il2CppAssets.Scripts.Utility
 {
-    /// <summary>Pausing stops the engine's scaled time; the timers advance with it while a stage plays.</summary>
+    /// <summary>The game's clock over the engine's: pausing stops the game (its delta time is 0); the timers advance while a stage plays.</summary>
     public static class MyTime
     {
         public static bool paused { get; private set; }
@@ -16,18 +16,10 @@ namespace Il2CppAssets.Scripts.Utility
         public static float timeScale { get; private set; } = 1f;
         private static float _scaleUntil = -1f;
 
-        public static void Pause()
-        {
-            paused = true;
-            Time.timeScale = 0f;
-        }
+        public static void Pause() => paused = true;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void Unpause()
-        {
-            paused = false;
-            Time.timeScale = timeScale;
-        }
+        public static void Unpause() => paused = false;
 
         /// <summary>Slows (or speeds) the game for a while, in unscaled seconds.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -35,7 +27,7 @@ namespace Il2CppAssets.Scripts.Utility
         {
             timeScale = newTimeScale;
             _scaleUntil = Time.unscaledTime + duration;
-            if (!paused) Time.timeScale = newTimeScale;
+            Time.timeScale = newTimeScale;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -43,7 +35,7 @@ namespace Il2CppAssets.Scripts.Utility
         {
             timeScale = 1f;
             _scaleUntil = -1f;
-            if (!paused) Time.timeScale = 1f;
+            Time.timeScale = 1f;
         }
 
         /// <summary>The game manager calls this every frame of a stage.</summary>

@@ -53,7 +53,10 @@ namespace Il2Cpp
 
         private void Update() => SetBetterInput(default);
 
-        private void FixedUpdate() => MovementTick();
+        private void FixedUpdate()
+        {
+            if (!Il2CppAssets.Scripts.Utility.MyTime.paused) MovementTick();
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetBetterInput(InputState input) => _input = input;

@@ -46,12 +46,14 @@ namespace Il2Cpp
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void StartPlaying() => _playing = true;
 
-        /// <summary>The player died: the run is over.</summary>
+        /// <summary>The player died: the run is over and the death window shows.</summary>
         public void OnDied()
         {
             if (isGameOver) return;
             isGameOver = true;
             MyTime.Pause();
+            var screen = isVictory ? FindObjectOfType<VictoryScreen>()?.content : FindObjectOfType<DeathScreen>()?.deadUiWindow;
+            screen?.SetActive(true);
         }
 
         public void OnVictory()

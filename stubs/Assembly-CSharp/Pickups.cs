@@ -76,7 +76,7 @@ namespace Il2CppAssets.Scripts.Inventory__Items__Pickups.Pickups
         private void Update()
         {
             var player = MyPlayer.Instance;
-            if (player == null) return;
+            if (player == null || Il2CppAssets.Scripts.Utility.MyTime.paused) return;
             foreach (var pickup in pickups.ToArray())
                 if (pickup != null && Vector3.Distance(pickup.transform.position, player.transform.position) <= PickupRange)
                     PickupTriggered(pickup);

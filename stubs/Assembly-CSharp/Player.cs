@@ -37,7 +37,10 @@ namespace Il2CppAssets.Scripts.Actors.Player
 
         public bool IsDead() => inventory.playerHealth.dead;
 
-        private void Update() => inventory.weaponInventory.Tick();
+        private void Update()
+        {
+            if (!Il2CppAssets.Scripts.Utility.MyTime.paused) inventory.weaponInventory.Tick();
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnLevelUp() => EncounterWindows.Instance?.AddEncounter(EEncounter.LevelUp);

@@ -113,7 +113,8 @@ namespace Il2CppAssets.Scripts.Inventory__Items__Pickups.Weapons.Attacks
 
         public void Update()
         {
-            if (Time.time >= _ends) ProjectileDone();
+            if (Il2CppAssets.Scripts.Utility.MyTime.paused) _ends += Time.deltaTime;
+            else if (Time.time >= _ends) ProjectileDone();
         }
 
         public void ProjectileDone() => gameObject.SetActive(false);
@@ -150,6 +151,7 @@ namespace Il2CppAssets.Scripts.Inventory__Items__Pickups.Weapons.Projectiles
 
         public void Update()
         {
+            if (Il2CppAssets.Scripts.Utility.MyTime.paused) { _ends += Time.deltaTime; return; }
             if (timedOut) return;
             if (Time.time >= _ends) { timedOut = true; ProjectileDone(); return; }
             transform.position += transform.forward * speed * Time.deltaTime;
@@ -158,7 +160,7 @@ namespace Il2CppAssets.Scripts.Inventory__Items__Pickups.Weapons.Projectiles
 
         public void FixedUpdate()
         {
-            if (timedOut || EnemyManager.Instance == null) return;
+            if (timedOut || EnemyManager.Instance == null || Il2CppAssets.Scripts.Utility.MyTime.paused) return;
             foreach (var enemy in EnemyManager.Instance.enemies.ToArray())
             {
                 if (enemy == null || Vector3.Distance(enemy.transform.position, transform.position) > 1.5f) continue;

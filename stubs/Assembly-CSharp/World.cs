@@ -73,12 +73,15 @@ namespace StandIn
             Make<InteractableShrineMagnet>("Shrine Magnet");
             Make<InteractableShrineMoai>("Shrine Moai");
             Make<InteractableMicrowave>("Microwave");
+            Make<InteractableShadyGuy>("Shady Guy");
             Make<OpenChest>("Open Chest");
             Make<InteractablePortalFinal>("Final Portal");
             var rock = Make<BoxCollider>("Rock");
             rock.layer = ObjectLayer;
             rock.GetComponent<BoxCollider>().isTrigger = false;
             MakeWeapons();
+            // The enemy kinds are assets loaded with the game, on every peer.
+            _ = EnemyManager.Catalog;
             MakeEffect<ItemProjectile>("Soul");
             MakeEffect<EffectPlayer>("Lightning Strike");
             MakeEffect<ChainLightning>("Chain Lightning").AddComponent<LineRenderer>().materials = new[] { Material(new Color(0.6f, 0.8f, 1f)) };
@@ -174,8 +177,28 @@ namespace StandIn
             map.AddComponent<RandomObjectPlacer>();
             Add<FullMap>("Full Map");
 
+            var death = Add<DeathScreen>("Death Screen");
+            death.deadUiWindow = Panel(death.transform, "Dead Window");
+            death.statsWindow = Panel(death.transform, "Stats Window");
+            Add<VictoryScreen>("Victory Screen").content = Panel(null, "Victory Content");
+
             if (final) BuildFinalArena();
             else BuildBossArena();
+        }
+
+        private static UpgradePicker Picker(Il2CppAssets.Scripts.UI.InGame.Rewards.BaseEncounterWindow window)
+        {
+            var picker = window.window.AddComponent<UpgradePicker>();
+            picker.window = window;
+            return picker;
+        }
+
+        private static GameObject Panel(Transform parent, string name)
+        {
+            var panel = new GameObject(name);
+            if (parent != null) panel.transform.SetParent(parent);
+            panel.SetActive(false);
+            return panel;
         }
 
         private static void BuildPlayer()
@@ -210,6 +233,8 @@ namespace StandIn
             windows.chestWindow = Window<ChestWindowUi>("Chest Window");
             windows.microwaveWindow = Window<MicrowaveUi>("Microwave Window");
             windows.encounterWindow = Window<EncounterUi>("Encounter Window");
+            windows.levelupScreen.upgradePicker = Picker(windows.levelupScreen);
+            windows.encounterWindow.upgradePicker = Picker(windows.encounterWindow);
         }
 
         private static void BuildBossArena()
