@@ -252,7 +252,7 @@ namespace Il2CppAssets.Scripts.Managers
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public Enemy SpawnBoss(EnemyData enemyData, Vector3 position) => Create(enemyData, position, 0, EEnemyFlag.FinalBoss, 1f);
+        public Enemy SpawnBoss(EnemyData enemyData, Vector3 position) => SpawnEnemy(enemyData, position, 0, true, EEnemyFlag.FinalBoss, false, 1f);
 
         private Enemy Create(EnemyData data, Vector3 position, int waveNumber, EEnemyFlag flag, float hpMultiplier)
         {

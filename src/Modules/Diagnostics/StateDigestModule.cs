@@ -50,6 +50,9 @@ namespace Multibonk.Modules.Diagnostics
         /// -1 means no digest has been seen yet, so the first digest never reports a sequence jump.
         /// </summary>
         private int _lastSequence = -1;
+        private const float DigestIntervalSeconds = 5f;
+        private ushort _nextSequence;
+        private float _nextDigest;
 
         public void Install(PacketRegistry registry)
         {
@@ -57,8 +60,29 @@ namespace Multibonk.Modules.Diagnostics
             Log.Info("[SyncCheck] State-digest diagnostic handler ready.");
         }
 
-        public void OnSessionStart(bool isHost) => _lastSequence = -1;
+        public void OnSessionStart(bool isHost) { _lastSequence = -1; _nextSequence = 0; _nextDigest = 0f; }
         public void OnSessionEnd() => _lastSequence = -1;
+
+        /// <summary>The host sends its state to every loaded player at a steady interval.</summary>
+        public void Tick()
+        {
+            if (!Net.Net.InSession || !Net.Net.IsHost || !ModuleHost.Session.LocalGameplayReady || Time.unscaledTime < _nextDigest) return;
+            _nextDigest = Time.unscaledTime + DigestIntervalSeconds;
+            var inventory = MyPlayer.Instance?.inventory;
+            var digest = new StateDigestPacket
+            {
+                Sequence = _nextSequence++,
+                StageTime = MyTime.stageTimer,
+                RunTime = MyTime.runTimer,
+                Gold = inventory?.goldInt ?? -1,
+                Level = inventory?.GetCharacterLevel() ?? -1,
+                EnemyMapping = ModuleHost.EnemySync.HostTrackedEnemyCount,
+                PickupCount = UnityEngine.Object.FindObjectsOfType<Il2CppAssets.Scripts.Inventory__Items__Pickups.Pickups.Pickup>().Length,
+                EngineEnemies = EnemyManager.Instance == null ? -1 : EnemyManager.Instance.GetNumEnemies(),
+            };
+            foreach (var player in ModuleHost.Session.Players())
+                if (player.Connection != null && ModuleHost.Session.IsPlayerGameLoaded(player.Uuid)) Net.Net.Send(player.Connection, digest);
+        }
 
         private void HandleStateDigest(NetReader reader, Connection from)
         {
@@ -138,5 +162,28 @@ namespace Multibonk.Modules.Diagnostics
         private static bool IsValidTimer(float value) => !float.IsNaN(value) && !float.IsInfinity(value)
                                                          && value >= 0f && value <= MaxTimerSeconds;
         private static bool IsValidCount(int value) => value >= 0 && value <= MaxObjectCount;
+    }
+
+    /// <summary>The host's state as the digest handler reads it; it carries no counter channels.</summary>
+    internal sealed class StateDigestPacket : IPacket
+    {
+        public ushort Sequence;
+        public float StageTime, RunTime;
+        public int Gold, Level, EnemyMapping, PickupCount, EngineEnemies;
+
+        public byte Id => 28;
+
+        public void Write(NetWriter writer)
+        {
+            writer.WriteUShort(Sequence);
+            writer.WriteFloat(StageTime);
+            writer.WriteFloat(RunTime);
+            writer.WriteInt(Gold);
+            writer.WriteInt(Level);
+            writer.WriteInt(EnemyMapping);
+            writer.WriteInt(PickupCount);
+            writer.WriteByte(0);
+            writer.WriteInt(EngineEnemies);
+        }
     }
 }
