@@ -1,4 +1,4 @@
-// Stand-in for Il2CppInterop: the managed wrapper base of every game object and the namespaces the mod imports.
+// Stand-in for Il2CppInterop: the managed wrapper base of every game object and the native arrays.
 using System;
 using System.Threading;
 
@@ -22,12 +22,6 @@ namespace Il2CppInterop.Runtime.InteropTypes
         public T Cast<T>() where T : Il2CppObjectBase
             => this as T ?? throw new InvalidCastException($"{GetType().Name} is not a {typeof(T).Name}.");
     }
-}
-
-namespace Il2CppInterop.Runtime.Injection
-{
-    /// <summary>Registers managed types with the native runtime; the mod imports the namespace only.</summary>
-    public static class ClassInjector { }
 }
 
 namespace Il2CppInterop.Runtime.InteropTypes.Arrays

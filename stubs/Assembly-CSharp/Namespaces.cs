@@ -1,4 +1,4 @@
-// Stand-in for game namespaces that the mod imports without using a type from them: each holds one internal marker so the import resolves.
+// Stand-in for game, engine and Il2CppInterop namespaces that the mod imports without using a type from them: each holds one internal marker so the import resolves.
 
 namespace Il2CppAssets.Scripts.Systems.AI { internal static class ImportedNamespace { } }
 namespace Il2CppAssets.Scripts.Systems.Bounty { internal static class ImportedNamespace { } }
@@ -7,28 +7,18 @@ namespace Il2CppAssets.Scripts.Systems.Factory { internal static class ImportedN
 namespace Il2CppAssets.Scripts.Systems.GameState { internal static class ImportedNamespace { } }
 namespace Il2CppAssets.Scripts.Systems.Instances { internal static class ImportedNamespace { } }
 namespace Il2CppAssets.Scripts.Systems.Steam.Core { internal static class ImportedNamespace { } }
-namespace Il2CppAssets.Scripts.Room { internal static class ImportedNamespace { } }
 namespace Il2CppAssets.Scripts.Room.Map { internal static class ImportedNamespace { } }
 namespace Il2CppAssets.Scripts.Room.Stage { internal static class ImportedNamespace { } }
 namespace Il2CppAssets.Scripts.Room.RoomDecoration { internal static class ImportedNamespace { } }
-namespace UnityEngine.Rendering { internal static class ImportedNamespace { } }
-namespace Il2CppAssets.Scripts.Player { internal static class ImportedNamespace { } }
-namespace Il2CppAssets.Scripts.Data { internal static class ImportedNamespace { } }
 namespace Il2CppAssets.Scripts.Data.Characters { internal static class ImportedNamespace { } }
 namespace Il2CppAssets.Scripts.Utils { internal static class ImportedNamespace { } }
 namespace Il2CppAssets.PropertyDrawers { internal static class ImportedNamespace { } }
 namespace Il2CppAssets.Scripts.UI.InGame.PowerWave { internal static class ImportedNamespace { } }
 namespace Il2CppAssets.Scripts.UI.Panels { internal static class ImportedNamespace { } }
 namespace Il2CppAssets.Scripts.Game.Modifiers { internal static class ImportedNamespace { } }
-namespace Il2CppAssets.Scripts.Inventory.Stats { internal static class ImportedNamespace { } }
-namespace Il2CppAssets.Scripts.UI.HUD { internal static class ImportedNamespace { } }
-namespace Il2CppAssets.Scripts.Inventory__Items__Pickups.GoldAndMoney { internal static class ImportedNamespace { } }
-namespace Il2CppAssets.Scripts.Saves___Serialization.Progression.Achievements { internal static class ImportedNamespace { } }
-namespace Il2CppAssets.Scripts.Actors { internal static class ImportedNamespace { } }
-namespace Il2CppAssets.Scripts.Game.Combat { internal static class ImportedNamespace { } }
-namespace Il2CppAssets.Scripts.Game.Spawning { internal static class ImportedNamespace { } }
-namespace Il2CppAssets.Scripts.Inventory__Items__Pickups { internal static class ImportedNamespace { } }
-namespace Il2CppAssets.Scripts.Inventory__Items__Pickups.Items { internal static class ImportedNamespace { } }
-namespace Il2CppInventory__Items__Pickups { internal static class ImportedNamespace { } }
 namespace Il2CppAssets.Scripts.Inventory__Items__Pickups.Stats { internal static class ImportedNamespace { } }
 namespace Il2CppAssets.Scripts.UI.InGame.FullMap { internal static class ImportedNamespace { } }
+
+namespace UnityEngine.UI { internal static class ImportedNamespace { } }
+namespace UnityEngine.Networking { internal static class ImportedNamespace { } }
+namespace Il2CppInterop.Runtime.Injection { internal static class ImportedNamespace { } }

@@ -297,18 +297,6 @@ namespace UnityEngine.Rendering
     public enum TextureDimension { Unknown = -1, None, Any, Tex2D, Tex3D, Cube }
 }
 
-namespace UnityEngine.UI
-{
-    /// <summary>The engine's UI controls; the mod imports the namespace only.</summary>
-    public class Graphic : Behaviour { }
-}
-
-namespace UnityEngine.Networking
-{
-    /// <summary>The engine's web requests; the mod imports the namespace only.</summary>
-    public class UnityWebRequest { }
-}
-
 namespace Il2CppTMPro
 {
     /// <summary>A text label; it holds its text.</summary>

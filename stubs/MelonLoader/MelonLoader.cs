@@ -45,6 +45,6 @@ namespace MelonLoader
 
 namespace MelonLoader.Utils
 {
-    /// <summary>The loader's paths; the mod imports the namespace and uses none of them.</summary>
-    public static class MelonEnvironment { }
+    /// <summary>The loader's paths live here; the mod imports the namespace and uses none of them.</summary>
+    internal static class ImportedNamespace { }
 }
