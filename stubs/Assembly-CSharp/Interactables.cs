@@ -142,7 +142,7 @@ namespace Il2Cpp
     /// <summary>A shrine is used once; what it does depends on its kind.</summary>
     public abstract class InteractableShrine : BaseInteractable
     {
-        public bool done;
+        public bool done { get; set; }
 
         /// <summary>Each kind declares its own Interact, which uses the shrine the first time only.</summary>
         protected bool UseOnce()

@@ -4,6 +4,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
+using System.Text.Json;
+using System.Threading;
 using Multibonk.Net;
 
 namespace Multibonk.Tests;
@@ -47,11 +50,14 @@ internal sealed class RawPeer : IDisposable
     public void Dispose() => _client.Disconnect();
 }
 
-/// <summary>The game executable with the mod, run as a second process; its log is kept.</summary>
+/// <summary>The game executable with the mod, run as another process; its log is kept and its control socket driven.</summary>
 internal sealed class GameProcess : IDisposable
 {
     private readonly Process _process;
     private readonly ConcurrentQueue<string> _log = new();
+    private StreamReader _replies;
+    private StreamWriter _commands;
+    private int _nextId;
 
     public GameProcess(params string[] args)
     {
@@ -73,9 +79,104 @@ internal sealed class GameProcess : IDisposable
         return line;
     }
 
+    public string[] Logs(string text) => _log.Where(l => l.Contains(text)).ToArray();
+
+    /// <summary>Waits, without running this process's frames, until the game logged a line containing the text.</summary>
+    public bool Logged(string text, int seconds = 10)
+    {
+        var clock = Stopwatch.StartNew();
+        while (clock.Elapsed < TimeSpan.FromSeconds(seconds))
+        {
+            if (_log.Any(l => l.Contains(text))) return true;
+            Thread.Sleep(50);
+        }
+        return false;
+    }
+
+    /// <summary>Sends one control command and returns its reply; the reply echoes the command's id.</summary>
+    public JsonElement Command(string cmd, object args = null)
+    {
+        if (_commands == null)
+        {
+            Assert.True(Logged("Command socket listening on 127.0.0.1:"));
+            var line = _log.First(l => l.Contains("Command socket listening on 127.0.0.1:"));
+            int port = int.Parse(line.Split("127.0.0.1:")[1].Split(' ')[0]);
+            var stream = new TcpClient("127.0.0.1", port).GetStream();
+            _replies = new StreamReader(stream);
+            _commands = new StreamWriter(stream) { AutoFlush = true, NewLine = "\n" };
+        }
+        string id = (++_nextId).ToString();
+        _commands.WriteLine(JsonSerializer.Serialize(new { id, cmd, args = args ?? new { } }));
+        var reply = JsonDocument.Parse(_replies.ReadLine()).RootElement;
+        Assert.Equal(id, reply.GetProperty("id").GetString());
+        return reply;
+    }
+
+    /// <summary>A command that must succeed; its result.</summary>
+    public JsonElement Run(string cmd, object args = null)
+    {
+        var reply = Command(cmd, args);
+        Assert.True(reply.GetProperty("ok").GetBoolean(), reply.ToString());
+        return reply.GetProperty("result");
+    }
+
+    public JsonElement Act(string action, object args = null)
+    {
+        var fields = JsonSerializer.SerializeToElement(args ?? new { }).EnumerateObject().ToDictionary(p => p.Name, p => (object)p.Value);
+        fields["action"] = action;
+        return Command("test_action", fields);
+    }
+
+    public JsonElement Status() => Run("status");
+
+    /// <summary>Polls status until the condition holds.</summary>
+    public JsonElement WaitFor(Func<JsonElement, bool> done, int seconds = 15)
+    {
+        var clock = Stopwatch.StartNew();
+        while (true)
+        {
+            var status = Status();
+            if (done(status)) return status;
+            Assert.True(clock.Elapsed < TimeSpan.FromSeconds(seconds), "Status condition not reached: " + status);
+            Thread.Sleep(100);
+        }
+    }
+
     public void Dispose()
     {
         _process.Kill();
         _process.WaitForExit();
+    }
+}
+
+/// <summary>Two game processes in one run: A hosts on a free port, B joins, both pick a character, A starts the game.</summary>
+public sealed class TwoGamesInRun : IDisposable
+{
+    internal readonly GameProcess A = new GameProcess("-multibonk-bots", "--multibonk-port", Pump.FreePort().ToString());
+    internal readonly GameProcess B = new GameProcess("-multibonk-bots");
+
+    public TwoGamesInRun()
+    {
+        A.Run("net_host");
+        A.WaitFor(s => s.GetProperty("localUuid").GetInt32() != 0);
+        Assert.True(A.Logged("[Session] Hosting on port "));
+        string hostPort = A.Logs("[Session] Hosting on port ").First().Split("port ")[1].TrimEnd('.');
+        B.Run("net_join", new { host = "127.0.0.1:" + hostPort });
+        B.WaitFor(s => s.GetProperty("localUuid").GetInt32() != 0);
+        A.Run("select_character", new { name = "Mage" });
+        B.Run("select_character", new { name = "Ranger" });
+        Assert.True(A.Logged("(uuid=2) selected Ranger"));
+        A.Run("net_start_game");
+        A.WaitFor(s => s.GetProperty("localGameplayReady").GetBoolean());
+        B.WaitFor(s => s.GetProperty("localGameplayReady").GetBoolean());
+        Assert.True(A.Logged("(uuid=2) loaded the run's world."));
+        A.Act("test_health");
+        B.Act("test_health");
+    }
+
+    public void Dispose()
+    {
+        A.Dispose();
+        B.Dispose();
     }
 }
