@@ -50,6 +50,52 @@ internal sealed class RawPeer : IDisposable
     public void Dispose() => _client.Disconnect();
 }
 
+/// <summary>A host speaking the wire protocol by hand; this process's game joins it as the client of uuid 2.</summary>
+internal sealed class RawHost : IDisposable
+{
+    private readonly NetServer _server = new NetServer();
+    private readonly ConcurrentQueue<byte[]> _received = new();
+    private Connection _client;
+
+    public RawHost()
+    {
+        int port = Pump.FreePort();
+        _server.OnConnectionPreparing += c => c.OnMessage += (_, payload) => _received.Enqueue(payload);
+        _server.OnClientConnected += c => _client = c;
+        _server.Start(port);
+        Mod.RequestJoin($"127.0.0.1:{port}");
+        TestGame.FramesUntil(() => _client != null);
+        Next(0);
+        var players = new[] { new Modules.Session.LobbyPlayer { Uuid = 2, Name = "guest" }, new Modules.Session.LobbyPlayer { Uuid = 1, Name = "host" } };
+        Send(new Modules.Session.LobbyPlayerListPacket(players));
+        TestGame.FramesUntil(() => Modules.ModuleHost.Session.LocalUuid == 2);
+    }
+
+    /// <summary>Starts the run here with the host's seed and waits until it plays.</summary>
+    public void StartRun(int seed)
+    {
+        Send(new Modules.Session.StartGamePacket(seed));
+        TestGame.FramesUntil(() => Modules.ModuleHost.Session.LocalGameplayReady);
+    }
+
+    public void Send(IPacket packet) => _client.Send(packet);
+
+    /// <summary>Runs game frames until the client sends a packet with this id, skipping others; the reader is past the id.</summary>
+    public NetReader Next(byte id)
+    {
+        NetReader found = null;
+        TestGame.FramesUntil(() =>
+        {
+            while (found == null && _received.TryDequeue(out var payload))
+                if (payload[0] == id) found = new NetReader(payload[1..]);
+            return found != null;
+        });
+        return found;
+    }
+
+    public void Dispose() => _server.Stop();
+}
+
 /// <summary>The game executable with the mod, run as another process; its log is kept and its control socket driven.</summary>
 internal sealed class GameProcess : IDisposable
 {

@@ -112,16 +112,6 @@ public sealed class SessionTests : IDisposable
         return guest;
     }
 
-    private static RunJoinContext HostWorld() => new RunJoinContext
-    {
-        Seed = Session.RunSeed,
-        Map = (int)MapController.currentMap.eMap,
-        Tier = MapController.runConfig.mapTierIndex,
-        Stage = MapController.GetStageIndex(),
-        FinalStage = MapController.IsFinalBossStage(),
-        Music = -1,
-    };
-
     [Fact]
     public void StartGameStartsTheRunForEveryoneAndOtherLocalStartsAreRefused()
     {
@@ -150,14 +140,14 @@ public sealed class SessionTests : IDisposable
         Session.PlayerGameLoaded += onLoaded;
         try
         {
-            var elsewhere = HostWorld();
+            var elsewhere = TestGame.World();
             elsewhere.Stage++;
             guest.Send(elsewhere);
             TestGame.FramesUntil(() => true);
             Assert.False(Session.IsPlayerGameLoaded(2));
 
             MyPlayer.Instance.transform.position = new Vector3(5f, 0f, 6f);
-            guest.Send(HostWorld());
+            guest.Send(TestGame.World());
             var spawn = guest.Next(34);
             Assert.Equal((5f, 0f, 6f), (spawn.ReadFloat(), spawn.ReadFloat(), spawn.ReadFloat()));
             Assert.True(Session.IsPlayerGameLoaded(2));
@@ -175,8 +165,8 @@ public sealed class SessionTests : IDisposable
     {
         var mover = StartRunWithGuest(out _);
         var watcher = Join(HostConfiguration.Current.Port, "watcher");
-        mover.Send(HostWorld());
-        watcher.Send(HostWorld());
+        mover.Send(TestGame.World());
+        watcher.Send(TestGame.World());
         TestGame.FramesUntil(() => Session.IsPlayerGameLoaded(2) && Session.IsPlayerGameLoaded(3));
 
         mover.Send(new PlayerMovePacket(new Vector3(3f, 0f, 4f)));

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using HarmonyLib;
 using Multibonk.Net;
 
@@ -50,6 +51,36 @@ internal static class TestGame
         Mod.RequestHost();
         FramesUntil(() => Modules.ModuleHost.Session.LocalUuid != 0);
         return HostConfiguration.Current.Port;
+    }
+
+    /// <summary>The world this process is in, as a client reports it.</summary>
+    public static Modules.Session.RunJoinContext World() => new Modules.Session.RunJoinContext
+    {
+        Seed = Modules.ModuleHost.Session.RunSeed,
+        Map = (int)Il2CppAssets.Scripts.Managers.MapController.currentMap.eMap,
+        Tier = Il2CppAssets.Scripts.Managers.MapController.runConfig.mapTierIndex,
+        Stage = Il2CppAssets.Scripts.Managers.MapController.GetStageIndex(),
+        FinalStage = Il2CppAssets.Scripts.Managers.MapController.IsFinalBossStage(),
+        Music = -1,
+    };
+
+    /// <summary>Hosts, lets hand-driven guests join, starts the run and has every guest report the host's world.</summary>
+    public static RawPeer[] HostRunWithGuests(int count)
+    {
+        int port = Host();
+        var guests = new RawPeer[count];
+        for (int i = 0; i < count; i++)
+        {
+            guests[i] = new RawPeer(port);
+            guests[i].Send(new Modules.Session.JoinLobbyPacket(Modules.Session.SessionModule.ModVersion, "guest" + i));
+            guests[i].NextRoster();
+        }
+        Mod.RequestStartGame();
+        foreach (var guest in guests) guest.Next(2);
+        FramesUntil(() => Modules.ModuleHost.Session.LocalGameplayReady);
+        foreach (var guest in guests) guest.Send(World());
+        FramesUntil(() => Enumerable.Range(2, count).All(uuid => Modules.ModuleHost.Session.IsPlayerGameLoaded((ushort)uuid)));
+        return guests;
     }
 
     /// <summary>Picks a character through the game's character menu.</summary>
