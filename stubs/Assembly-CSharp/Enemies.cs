@@ -303,14 +303,15 @@ namespace Il2CppAssets.Scripts.Game.Spawning.New
         public int currentTimelineEvent = -1;
         public bool isFinalSwarmStarted;
         public bool isFinalBossDead;
+        private int _nextEvent;
 
         public float GetMaxTimeLength() => timeline.events.Count == 0 ? 0f : timeline.events.Max(e => (e.timeMinutes + e.duration) * 60f);
 
         private void Update()
         {
             if (!Il2Cpp.GameManager.Instance.IsPlaying()) return;
-            while (currentTimelineEvent + 1 < timeline.events.Count && MyTime.stageTimer >= timeline.events[currentTimelineEvent + 1].timeMinutes * 60f)
-                StartEvent(++currentTimelineEvent);
+            while (_nextEvent < timeline.events.Count && MyTime.stageTimer >= timeline.events[_nextEvent].timeMinutes * 60f)
+                StartEvent(_nextEvent++);
             if (!isFinalSwarmStarted && MyTime.stageTimer >= Il2Cpp.GameManager.Instance.GetStageTimeMax())
             {
                 isFinalSwarmStarted = true;
@@ -323,6 +324,7 @@ namespace Il2CppAssets.Scripts.Game.Spawning.New
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void StartEvent(int eventIndex)
         {
+            currentTimelineEvent = Math.Max(currentTimelineEvent, eventIndex);
             var data = EnemyManager.Catalog[eventIndex % 3];
             for (int i = 0; i < 3 + eventIndex; i++)
                 EnemyManager.Instance.SpawnEnemy(data, eventIndex + 1, false, EEnemyFlag.Wave, false);
