@@ -62,7 +62,7 @@ namespace Multibonk.Net
         }
     }
 
-    /// <summary>Reads what NetWriter wrote; reading past the end throws.</summary>
+    /// <summary>Reads what NetWriter wrote; reading past the end throws IndexOutOfRangeException.</summary>
     public sealed class NetReader
     {
         private readonly byte[] _data;
@@ -90,7 +90,7 @@ namespace Multibonk.Net
 
         private ReadOnlySpan<byte> Take(int count)
         {
-            if (count > Remaining) throw new EndOfStreamException($"Packet ended: {count} bytes wanted, {Remaining} left.");
+            if (count > Remaining) throw new IndexOutOfRangeException($"Packet ended: {count} bytes wanted, {Remaining} left.");
             var span = new ReadOnlySpan<byte>(_data, _position, count);
             _position += count;
             return span;

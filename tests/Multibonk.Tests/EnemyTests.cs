@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using Il2Cpp;
 using Il2CppAssets.Scripts.Actors.Enemies;
@@ -72,7 +71,7 @@ public sealed class EnemyTests : IDisposable
         Assert.Throws<ArgumentException>(() => new DamageDetails { Source = "a\nb" }.Write(new NetWriter()));
         Assert.Throws<ArgumentException>(() => new DamageDetails { X = float.PositiveInfinity }.Write(new NetWriter()));
         Assert.Throws<ArgumentException>(() => new DeathCredit { Damage = -1f }.Write(new NetWriter()));
-        Assert.Throws<EndOfStreamException>(() => DeathCredit.Read(new NetReader(w.ToArray()[..10])));
+        Assert.Throws<IndexOutOfRangeException>(() => DeathCredit.Read(new NetReader(w.ToArray()[..10])));
     }
 
     [Fact]

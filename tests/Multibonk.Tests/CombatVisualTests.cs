@@ -1,0 +1,113 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json;
+using Il2Cpp;
+using Il2CppAssets.Scripts.Actors.Player;
+using Il2CppAssets.Scripts.Inventory__Items__Pickups.Weapons;
+using Multibonk.Modules;
+using Multibonk.Modules.CombatVisuals;
+using Multibonk.Net;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+namespace Multibonk.Tests;
+
+public sealed class CombatVisualTests : IDisposable
+{
+    private RawPeer[] _guests = Array.Empty<RawPeer>();
+
+    public void Dispose()
+    {
+        foreach (var guest in _guests) guest.Dispose();
+        TestGame.Reset();
+    }
+
+    private static CosmeticSnapshot.Entry Entry(int id, int key, float x) =>
+        new(id, key, new[] { x, 0f, 0f, 0f, 0f, 0f, 1f, 1f, 1f, 1f }, new List<CosmeticSnapshot.RendererState> { new() { Flags = 1, Transform = new[] { 0f, 0f, 0f, 0f, 0f, 0f, 1f, 1f, 1f, 1f } } });
+
+    private static int Diagnostic(string name) => JsonSerializer.SerializeToElement(ModuleHost.CombatVisuals.GetDiagnostics()).GetProperty(name).GetInt32();
+
+    [Fact]
+    public void HostShowsAndRelaysAGuestsWeaponVisualsOnlyNearThatGuest()
+    {
+        _guests = TestGame.HostRunWithGuests(2);
+        TestGame.FramesUntil(() => true);
+        _guests[0].Send(new CosmeticSnapshot(true, 99, new List<CosmeticSnapshot.Entry> { Entry(1, (int)EWeapon.SWORD, 5f) }));
+        // The host's own visuals are relayed too; the guest's come with the sender as owner, not the claimed one.
+        CosmeticSnapshot relay;
+        do relay = CosmeticSnapshot.Read(_guests[1].Next(CosmeticSnapshot.ServerId), false); while (relay.Owner == 1);
+        Assert.Equal(2, relay.Owner);
+        Assert.Equal((1, (int)EWeapon.SWORD), (relay.Entries[0].Id, relay.Entries[0].Weapon));
+        TestGame.FramesUntil(() => Diagnostic("remoteProjectiles") == 1);
+        Assert.Contains(Object.FindObjectsOfType<Transform>(), t => t.name.StartsWith("Multibonk_Cosmetic_2_1") && t.position.x == 5f);
+
+        // A copy farther than 200 from its owner rejects the whole snapshot.
+        TestGame.FramesUntil(() => true);
+        _guests[0].Send(new CosmeticSnapshot(true, 2, new List<CosmeticSnapshot.Entry> { Entry(2, (int)EWeapon.SWORD, 500f) }));
+        TestGame.FramesUntil(() => true);
+        Assert.Equal(1, Diagnostic("remoteProjectiles"));
+
+        // An empty snapshot clears the owner's copies.
+        _guests[0].Send(new CosmeticSnapshot(true, 2, new List<CosmeticSnapshot.Entry>()));
+        TestGame.FramesUntil(() => Diagnostic("remoteProjectiles") == 0);
+    }
+
+    [Fact]
+    public void EffectsTakenFromThePoolInsideAnOwnedScopeAreCapturedOnlyWhenTheScopeEndsWell()
+    {
+        _guests = TestGame.HostRunWithGuests(1);
+        TestGame.FramesUntil(() => true);
+        GameObject Effect()
+        {
+            var effect = Object.Instantiate(StandIn.World.Prefab<EffectPlayer>());
+            effect.transform.position = MyPlayer.Instance.transform.position;
+            return effect;
+        }
+        var outer = OwnedEffectCapture.Enter(MyPlayer.Instance);
+        var inner = OwnedEffectCapture.Enter(MyPlayer.Instance);
+        OwnedEffectCapture.Taken(Effect());
+        OwnedEffectCapture.Exit(inner, null);
+        Assert.Equal(0, Diagnostic("detachedProjectiles"));   // only the outermost scope flushes
+        OwnedEffectCapture.Exit(outer, null);
+        Assert.Equal(1, Diagnostic("detachedProjectiles"));
+
+        var failed = OwnedEffectCapture.Enter(MyPlayer.Instance);
+        OwnedEffectCapture.Taken(Effect());
+        OwnedEffectCapture.Exit(failed, new InvalidOperationException());
+        var foreign = OwnedEffectCapture.Enter(new GameObject("Someone else").AddComponent<MyPlayer>());
+        OwnedEffectCapture.Taken(Effect());
+        OwnedEffectCapture.Exit(foreign, null);
+        Assert.Equal(1, Diagnostic("detachedProjectiles"));
+    }
+
+    [Fact]
+    public void SnapshotsKeepTheirBoundsAndKeysCarryOneTag()
+    {
+        Assert.True(CosmeticSnapshot.IsHeld(CosmeticSnapshot.HeldWeaponTag | 3));
+        Assert.False(CosmeticSnapshot.IsItem(CosmeticSnapshot.HeldWeaponTag | 3));
+        Assert.Equal(3, CosmeticSnapshot.WeaponValue(CosmeticSnapshot.HeldWeaponTag | 3));
+        Assert.True(CosmeticSnapshot.IsItem(CosmeticSnapshot.ItemKey("Soul")));
+        Assert.Equal(CosmeticSnapshot.ItemKey("Soul"), CosmeticSnapshot.ItemKey("Soul"));
+        Assert.False(CosmeticSnapshot.ValidKey(CosmeticSnapshot.HeldWeaponTag | CosmeticSnapshot.ItemEffectTag));
+        Assert.False(CosmeticSnapshot.ValidKey(-1));
+        Assert.Equal(CosmeticSnapshot.ParticlePlayback.Clear, CosmeticSnapshot.ParticleDecision(4, true));
+        Assert.Equal(CosmeticSnapshot.ParticlePlayback.InitializeAndPause, CosmeticSnapshot.ParticleDecision(9, false));
+        Assert.Equal(CosmeticSnapshot.ParticlePlayback.Play, CosmeticSnapshot.ParticleDecision(5, true));
+
+        byte[] Bytes(params CosmeticSnapshot.Entry[] entries)
+        {
+            var w = new NetWriter();
+            new CosmeticSnapshot(true, 2, entries.ToList()).Write(w);
+            return w.ToArray();
+        }
+        var good = Bytes(Entry(1, 3, 0f));
+        Assert.Single(CosmeticSnapshot.Read(new NetReader(good), true).Entries);
+        Assert.Throws<FormatException>(() => CosmeticSnapshot.Read(new NetReader(Bytes(Entry(1, 3, 0f), Entry(1, 3, 0f))), true));
+        Assert.Throws<FormatException>(() => CosmeticSnapshot.Read(new NetReader(Bytes(Entry(1, -1, 0f))), true));
+        Assert.Throws<FormatException>(() => CosmeticSnapshot.Read(new NetReader(good.Concat(new byte[1]).ToArray()), true));
+        Assert.Throws<FormatException>(() => CosmeticSnapshot.Read(new NetReader(good[..^4]), true));
+        Assert.Throws<FormatException>(() => CosmeticSnapshot.Read(new NetReader(Bytes(Enumerable.Range(0, 65).Select(i => Entry(i, 3, 0f)).ToArray())), true));
+        Assert.Throws<FormatException>(() => CosmeticSnapshot.Read(new NetReader(new byte[CosmeticSnapshot.MaxPayloadBytes]), true));
+    }
+}
