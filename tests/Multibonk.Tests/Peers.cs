@@ -142,20 +142,26 @@ internal sealed class GameProcess : IDisposable
     /// <summary>Sends one control command and returns its reply; the reply echoes the command's id.</summary>
     public JsonElement Command(string cmd, object args = null)
     {
+        string id = (++_nextId).ToString();
+        var reply = Line(JsonSerializer.Serialize(new { id, cmd, args = args ?? new { } }));
+        Assert.Equal(id, reply.GetProperty("id").GetString());
+        return reply;
+    }
+
+    /// <summary>Sends one raw line; the reply to it, or to the next line that gets one.</summary>
+    public JsonElement Line(string line)
+    {
         if (_commands == null)
         {
             Assert.True(Logged("Command socket listening on 127.0.0.1:"));
-            var line = _log.First(l => l.Contains("Command socket listening on 127.0.0.1:"));
-            int port = int.Parse(line.Split("127.0.0.1:")[1].Split(' ')[0]);
+            var listening = _log.First(l => l.Contains("Command socket listening on 127.0.0.1:"));
+            int port = int.Parse(listening.Split("127.0.0.1:")[1].Split(' ')[0]);
             var stream = new TcpClient("127.0.0.1", port).GetStream();
             _replies = new StreamReader(stream);
             _commands = new StreamWriter(stream) { AutoFlush = true, NewLine = "\n" };
         }
-        string id = (++_nextId).ToString();
-        _commands.WriteLine(JsonSerializer.Serialize(new { id, cmd, args = args ?? new { } }));
-        var reply = JsonDocument.Parse(_replies.ReadLine()).RootElement;
-        Assert.Equal(id, reply.GetProperty("id").GetString());
-        return reply;
+        _commands.WriteLine(line);
+        return line.Trim().Length == 0 ? default : JsonDocument.Parse(_replies.ReadLine()).RootElement;
     }
 
     /// <summary>A command that must succeed; its result.</summary>
