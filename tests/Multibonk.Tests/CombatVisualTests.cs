@@ -13,16 +13,8 @@ using Object = UnityEngine.Object;
 
 namespace Multibonk.Tests;
 
-public sealed class CombatVisualTests : IDisposable
+public sealed class CombatVisualTests : GameTest
 {
-    private RawPeer[] _guests = Array.Empty<RawPeer>();
-
-    public void Dispose()
-    {
-        foreach (var guest in _guests) guest.Dispose();
-        TestGame.Reset();
-    }
-
     private static CosmeticSnapshot.Entry Entry(int id, int key, float x) =>
         new(id, key, new[] { x, 0f, 0f, 0f, 0f, 0f, 1f, 1f, 1f, 1f }, new List<CosmeticSnapshot.RendererState> { new() { Flags = 1, Transform = new[] { 0f, 0f, 0f, 0f, 0f, 0f, 1f, 1f, 1f, 1f } } });
 
@@ -31,12 +23,12 @@ public sealed class CombatVisualTests : IDisposable
     [Fact]
     public void HostShowsAndRelaysAGuestsWeaponVisualsOnlyNearThatGuest()
     {
-        _guests = TestGame.HostRunWithGuests(2);
+        Guests = TestGame.HostRunWithGuests(2);
         TestGame.FramesUntil(() => true);
-        _guests[0].Send(new CosmeticSnapshot(true, 99, new List<CosmeticSnapshot.Entry> { Entry(1, (int)EWeapon.SWORD, 5f) }));
+        Guests[0].Send(new CosmeticSnapshot(true, 99, new List<CosmeticSnapshot.Entry> { Entry(1, (int)EWeapon.SWORD, 5f) }));
         // The host's own visuals are relayed too; the guest's come with the sender as owner, not the claimed one.
         CosmeticSnapshot relay;
-        do relay = CosmeticSnapshot.Read(_guests[1].Next(CosmeticSnapshot.ServerId), false); while (relay.Owner == 1);
+        do relay = CosmeticSnapshot.Read(Guests[1].Next(CosmeticSnapshot.ServerId), false); while (relay.Owner == 1);
         Assert.Equal(2, relay.Owner);
         Assert.Equal((1, (int)EWeapon.SWORD), (relay.Entries[0].Id, relay.Entries[0].Weapon));
         TestGame.FramesUntil(() => Diagnostic("remoteProjectiles") == 1);
@@ -44,19 +36,19 @@ public sealed class CombatVisualTests : IDisposable
 
         // A copy farther than 200 from its owner rejects the whole snapshot.
         TestGame.FramesUntil(() => true);
-        _guests[0].Send(new CosmeticSnapshot(true, 2, new List<CosmeticSnapshot.Entry> { Entry(2, (int)EWeapon.SWORD, 500f) }));
+        Guests[0].Send(new CosmeticSnapshot(true, 2, new List<CosmeticSnapshot.Entry> { Entry(2, (int)EWeapon.SWORD, 500f) }));
         TestGame.FramesUntil(() => true);
         Assert.Equal(1, Diagnostic("remoteProjectiles"));
 
         // An empty snapshot clears the owner's copies.
-        _guests[0].Send(new CosmeticSnapshot(true, 2, new List<CosmeticSnapshot.Entry>()));
+        Guests[0].Send(new CosmeticSnapshot(true, 2, new List<CosmeticSnapshot.Entry>()));
         TestGame.FramesUntil(() => Diagnostic("remoteProjectiles") == 0);
     }
 
     [Fact]
     public void EffectsTakenFromThePoolInsideAnOwnedScopeAreCapturedOnlyWhenTheScopeEndsWell()
     {
-        _guests = TestGame.HostRunWithGuests(1);
+        Guests = TestGame.HostRunWithGuests(1);
         TestGame.FramesUntil(() => true);
         GameObject Effect()
         {

@@ -8,10 +8,8 @@ using Object = UnityEngine.Object;
 namespace Multibonk.Tests;
 
 /// <summary>The game executable hosts as a dedicated server; this process joins it as a client.</summary>
-public sealed class DedicatedHostTests : IDisposable
+public sealed class DedicatedHostTests : GameTest
 {
-    public void Dispose() => TestGame.Reset();
-
     [Fact]
     public void DedicatedHostStartsTheRunOnceAJoinedParticipantPickedACharacter()
     {

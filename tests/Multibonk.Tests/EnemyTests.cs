@@ -11,10 +11,8 @@ using Object = UnityEngine.Object;
 
 namespace Multibonk.Tests;
 
-public sealed class EnemyTests : IDisposable
+public sealed class EnemyTests : GameTest
 {
-    public void Dispose() => TestGame.Reset();
-
     [Fact]
     public void ClientSpawnsNoEnemiesOfItsOwnAndItsReplicasChangeOnlyByTheHost()
     {

@@ -8,31 +8,23 @@ using Object = UnityEngine.Object;
 
 namespace Multibonk.Tests;
 
-public sealed class InteractableTests : IDisposable
+public sealed class InteractableTests : GameTest
 {
-    private RawPeer[] _guests = Array.Empty<RawPeer>();
-
-    public void Dispose()
-    {
-        foreach (var guest in _guests) guest.Dispose();
-        TestGame.Reset();
-    }
-
     [Fact]
     public void ChallengeRunOnTheHostForAGuestSendsItsRewardChestToThatGuestOnly()
     {
-        _guests = TestGame.HostRunWithGuests(1);
+        Guests = TestGame.HostRunWithGuests(1);
         var shrine = Object.FindObjectOfType<InteractableShrineChallenge>();
         var p = shrine.transform.position;
         string positionId = $"{(int)Math.Round(p.x)}_{(int)Math.Round(p.y)}_{(int)Math.Round(p.z)}";
-        _guests[0].Send(new InteractableInteractRequestPacket(positionId, 1));
-        var grant = _guests[0].Next(36);
+        Guests[0].Send(new InteractableInteractRequestPacket(positionId, 1));
+        var grant = Guests[0].Next(36);
         Assert.Equal((positionId, 1), (grant.ReadString(), grant.ReadInt()));
         long token = grant.ReadLong();
         Assert.True(shrine.done);
 
         foreach (var enemy in shrine.enemies.ToArray()) enemy.Kill("test");
-        var reward = _guests[0].Next(44);
+        var reward = Guests[0].Next(44);
         Assert.Equal((positionId, token), (reward.ReadString(), reward.ReadLong()));
         Assert.Equal((p.x, p.y, p.z), (reward.ReadFloat(), reward.ReadFloat(), reward.ReadFloat()));
         Assert.Empty(Object.FindObjectsOfType<OpenChest>());

@@ -11,16 +11,8 @@ using Object = UnityEngine.Object;
 
 namespace Multibonk.Tests;
 
-public sealed class MapFinalFightTests : IDisposable
+public sealed class MapFinalFightTests : GameTest
 {
-    private RawPeer[] _guests = Array.Empty<RawPeer>();
-
-    public void Dispose()
-    {
-        foreach (var guest in _guests) guest.Dispose();
-        TestGame.Reset();
-    }
-
     private static string Layout(int seed)
     {
         using var host = new RawHost();
@@ -41,17 +33,17 @@ public sealed class MapFinalFightTests : IDisposable
     [Fact]
     public void GuestRevealsReachTheHostMapAndARevealFloodClosesTheSender()
     {
-        _guests = TestGame.HostRunWithGuests(2);
+        Guests = TestGame.HostRunWithGuests(2);
         var map = Object.FindObjectOfType<FullMap>();
         int cell = 16 * map.textureSize + 16;   // the cell at the world origin
-        _guests[0].Send(new ClientMapRevealPacket(1, 1));
+        Guests[0].Send(new ClientMapRevealPacket(1, 1));
         // The host's own reveals also go out; the guest's one is relayed among them.
         (int X, int Z) relayed;
-        do { var reveal = _guests[1].Next(16); relayed = (reveal.ReadInt(), reveal.ReadInt()); } while (relayed != (1, 1));
+        do { var reveal = Guests[1].Next(16); relayed = (reveal.ReadInt(), reveal.ReadInt()); } while (relayed != (1, 1));
         Assert.True(map.visitedCords[cell]);
 
-        for (int i = 0; i < 70; i++) _guests[0].Send(new ClientMapRevealPacket(100 + i, 0));
-        TestGame.FramesUntil(() => _guests[0].Dropped);
+        for (int i = 0; i < 70; i++) Guests[0].Send(new ClientMapRevealPacket(100 + i, 0));
+        TestGame.FramesUntil(() => Guests[0].Dropped);
     }
 
     [Fact]

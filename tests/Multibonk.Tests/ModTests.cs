@@ -3,10 +3,8 @@ using Multibonk.Net;
 
 namespace Multibonk.Tests;
 
-public sealed class ModTests : IDisposable
+public sealed class ModTests : GameTest
 {
-    public void Dispose() => TestGame.Reset();
-
     [Fact]
     public void StartInitialisesTheModAndDrawsTheStatusLine()
     {

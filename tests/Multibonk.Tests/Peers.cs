@@ -28,17 +28,7 @@ internal sealed class RawPeer : IDisposable
     public void Send(IPacket packet) => _client.Send(packet);
 
     /// <summary>Runs game frames until a packet with this id arrives, skipping others; the reader is past the id.</summary>
-    public NetReader Next(byte id)
-    {
-        NetReader found = null;
-        TestGame.FramesUntil(() =>
-        {
-            while (found == null && _received.TryDequeue(out var payload))
-                if (payload[0] == id) found = new NetReader(payload[1..]);
-            return found != null;
-        });
-        return found;
-    }
+    public NetReader Next(byte id) => TestGame.NextPacket(_received, id);
 
     public List<(ushort Uuid, string Name, string Character, bool Participant)> NextRoster()
     {
@@ -81,17 +71,7 @@ internal sealed class RawHost : IDisposable
     public void Send(IPacket packet) => _client.Send(packet);
 
     /// <summary>Runs game frames until the client sends a packet with this id, skipping others; the reader is past the id.</summary>
-    public NetReader Next(byte id)
-    {
-        NetReader found = null;
-        TestGame.FramesUntil(() =>
-        {
-            while (found == null && _received.TryDequeue(out var payload))
-                if (payload[0] == id) found = new NetReader(payload[1..]);
-            return found != null;
-        });
-        return found;
-    }
+    public NetReader Next(byte id) => TestGame.NextPacket(_received, id);
 
     public void Dispose() => _server.Stop();
 }

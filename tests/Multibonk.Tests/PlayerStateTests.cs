@@ -9,50 +9,42 @@ using UnityEngine;
 
 namespace Multibonk.Tests;
 
-public sealed class PlayerStateTests : IDisposable
+public sealed class PlayerStateTests : GameTest
 {
-    private RawPeer[] _guests = Array.Empty<RawPeer>();
-
-    public void Dispose()
-    {
-        foreach (var guest in _guests) guest.Dispose();
-        TestGame.Reset();
-    }
-
     [Fact]
     public void GuestHealthIsMirroredAndHostContactDamageReachesItsOwner()
     {
-        _guests = TestGame.HostRunWithGuests(2);
-        _guests[0].Send(new ProbeHealth(50f, 100f, 10f));
-        var relayed = _guests[1].Next(20);
+        Guests = TestGame.HostRunWithGuests(2);
+        Guests[0].Send(new ClientHealthPacket(50f, 100f, 10f));
+        var relayed = Guests[1].Next(20);
         Assert.Equal((2, 50f, 100f, 10f), (relayed.ReadUShort(), relayed.ReadFloat(), relayed.ReadFloat(), relayed.ReadFloat()));
         Assert.Equal(50f, ModuleHost.Session.GetPlayer(2).CurrentHealth);
 
         // Health that cannot be (above its maximum) is refused.
-        _guests[0].Send(new ProbeHealth(150f, 100f, 0f));
+        Guests[0].Send(new ClientHealthPacket(150f, 100f, 0f));
         TestGame.FramesUntil(() => true);
         Assert.Equal(50f, ModuleHost.Session.GetPlayer(2).CurrentHealth);
 
         ModuleHost.PlayerState.ServerApplyProxyDamage(3, 7);
-        var applied = _guests[1].Next(33);
+        var applied = Guests[1].Next(33);
         Assert.Equal((3, 7), (applied.ReadUShort(), applied.ReadInt()));
     }
 
     [Fact]
     public void OnlyTheFirstClaimantGetsAPickupAndEveryoneSeesItGo()
     {
-        _guests = TestGame.HostRunWithGuests(2);
+        Guests = TestGame.HostRunWithGuests(2);
         var pickup = PickupManager.Instance.SpawnPickup(EPickup.Gold, new Vector3(9f, 0f, 9f), 6, false, 0f);
         string id = null;
-        foreach (var guest in _guests)
+        foreach (var guest in Guests)
         {
             var dropped = guest.Next(11);
             id = dropped.ReadString();
             Assert.Equal((9f, 0.5f, 9f, (int)EPickup.Gold, 6), (dropped.ReadFloat(), dropped.ReadFloat(), dropped.ReadFloat(), dropped.ReadInt(), dropped.ReadInt()));
         }
-        _guests[1].Send(new ProbeClaim(id));
-        _guests[0].Send(new ProbeClaim(id));
-        foreach (var guest in _guests)
+        Guests[1].Send(new Multibonk.Modules.Pickups.PickupConsumedPacket(id));
+        Guests[0].Send(new Multibonk.Modules.Pickups.PickupConsumedPacket(id));
+        foreach (var guest in Guests)
         {
             var taken = guest.Next(12);
             Assert.Equal((id, 3), (taken.ReadString(), taken.ReadUShort()));
@@ -101,21 +93,5 @@ public sealed class PlayerStateTests : IDisposable
             Assert.Throws<ArgumentException>(() => SharedProgressSnapshot.Read(new NetReader(bw.ToArray())));
         }
         Assert.Throws<ArgumentException>(() => SharedProgressSnapshot.Read(new NetReader(w.ToArray().Concat(new byte[1]).ToArray())));
-    }
-
-    private sealed class ProbeHealth : IPacket
-    {
-        private readonly float _current, _max, _damage;
-        public ProbeHealth(float current, float max, float damage) { _current = current; _max = max; _damage = damage; }
-        public byte Id => 7;
-        public void Write(NetWriter writer) { writer.WriteFloat(_current); writer.WriteFloat(_max); writer.WriteFloat(_damage); }
-    }
-
-    private sealed class ProbeClaim : IPacket
-    {
-        private readonly string _id;
-        public ProbeClaim(string id) => _id = id;
-        public byte Id => 9;
-        public void Write(NetWriter writer) => writer.WriteString(_id);
     }
 }

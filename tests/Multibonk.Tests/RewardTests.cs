@@ -12,51 +12,43 @@ using Multibonk.Net;
 
 namespace Multibonk.Tests;
 
-public sealed class RewardTests : IDisposable
+public sealed class RewardTests : GameTest
 {
-    private RawPeer[] _guests = Array.Empty<RawPeer>();
-
-    public void Dispose()
-    {
-        foreach (var guest in _guests) guest.Dispose();
-        TestGame.Reset();
-    }
-
     [Fact]
     public void AGuestsOpenRewardHoldsTheHostPausedAndShowsWhoItWaitsFor()
     {
-        _guests = TestGame.HostRunWithGuests(1);
+        Guests = TestGame.HostRunWithGuests(1);
         int seed = ModuleHost.Session.RunSeed;
-        _guests[0].Send(new RewardChoiceReport(seed, 0, 5, 4));
+        Guests[0].Send(new RewardChoiceReport(seed, 0, 5, 4));
         TestGame.FramesUntil(() => ModuleHost.RewardChoices.HoldsPause && MyTime.paused);
         StandIn.Engine.BeginGui();
         TestGame.Mod.OnGUI();
         Assert.Contains("Waiting for guest0 choosing a chest reward", StandIn.Engine.GuiText);
-        _guests[0].Send(new RewardChoiceReport(seed, 0, 4, 0));   // older: ignored
+        Guests[0].Send(new RewardChoiceReport(seed, 0, 4, 0));   // older: ignored
         TestGame.FramesUntil(() => true);
         Assert.True(ModuleHost.RewardChoices.HoldsPause);
-        _guests[0].Send(new RewardChoiceReport(seed, 0, 6, 0));
+        Guests[0].Send(new RewardChoiceReport(seed, 0, 6, 0));
         TestGame.FramesUntil(() => !ModuleHost.RewardChoices.HoldsPause && !MyTime.paused);
     }
 
     [Fact]
     public void AnEncounterEarnedByOnePlayerOpensForTheOtherEligiblePlayers()
     {
-        _guests = TestGame.HostRunWithGuests(2);
+        Guests = TestGame.HostRunWithGuests(2);
         var world = new SharedRewardWorld(ModuleHost.Session.RunSeed, 0, (int)MapController.currentMap.eMap, false);
-        _guests[0].Send(new SharedRewardRequestPacket(world, 1, (int)EEncounter.ChestNormal));
-        var shared = SharedRewardPacket.Read(_guests[1].Next(58));
+        Guests[0].Send(new SharedRewardRequestPacket(world, 1, (int)EEncounter.ChestNormal));
+        var shared = SharedRewardPacket.Read(Guests[1].Next(58));
         Assert.Equal((int)EEncounter.ChestNormal, shared.Encounter);
         Assert.True(shared.World.Matches(world));
         TestGame.FramesUntil(() => UnityEngine.Object.FindObjectOfType<EncounterWindows>().activeEncounterWindow is Il2Cpp.ChestWindowUi);
 
         // A request for another world, or for an encounter that is not shared, opens nothing.
         UnityEngine.Object.FindObjectOfType<EncounterWindows>().activeEncounterWindow.OnClose();
-        _guests[0].Send(new SharedRewardRequestPacket(new SharedRewardWorld(world.Seed + 1, 0, world.Map, false), 2, (int)EEncounter.ChestNormal));
+        Guests[0].Send(new SharedRewardRequestPacket(new SharedRewardWorld(world.Seed + 1, 0, world.Map, false), 2, (int)EEncounter.ChestNormal));
         TestGame.FramesUntil(() => true);
         Assert.Null(UnityEngine.Object.FindObjectOfType<EncounterWindows>().activeEncounterWindow);
-        _guests[0].Send(new SharedRewardRequestPacket(world, 3, (int)EEncounter.Merchant));
-        TestGame.FramesUntil(() => _guests[0].Dropped);
+        Guests[0].Send(new SharedRewardRequestPacket(world, 3, (int)EEncounter.Merchant));
+        TestGame.FramesUntil(() => Guests[0].Dropped);
     }
 
     [Fact]

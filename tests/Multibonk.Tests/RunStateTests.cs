@@ -10,16 +10,8 @@ using Object = UnityEngine.Object;
 
 namespace Multibonk.Tests;
 
-public sealed class RunStateTests : IDisposable
+public sealed class RunStateTests : GameTest
 {
-    private RawPeer[] _guests = Array.Empty<RawPeer>();
-
-    public void Dispose()
-    {
-        foreach (var guest in _guests) guest.Dispose();
-        TestGame.Reset();
-    }
-
     [Fact]
     public void ClientTakesTheHostClockOnlyPastTheDriftToleranceAndFollowsItsPauseAndTimeScale()
     {
@@ -65,12 +57,12 @@ public sealed class RunStateTests : IDisposable
     [Fact]
     public void LevelUpHoldsTheHostPausedUntilEveryLoadedPlayerHasChosen()
     {
-        _guests = TestGame.HostRunWithGuests(1);
-        _guests[0].Send(new LevelupStartedPacket());
+        Guests = TestGame.HostRunWithGuests(1);
+        Guests[0].Send(new LevelupStartedPacket());
         TestGame.FramesUntil(() => ModuleHost.RunState.HoldsLevelUpPause && MyTime.paused);
         Assert.StartsWith("Waiting for other players to choose", ModuleHost.RunState.LevelUpOverlayText());
-        _guests[0].Send(new LevelupDonePacket());
-        int cycle = _guests[0].Next(31).ReadInt();
+        Guests[0].Send(new LevelupDonePacket());
+        int cycle = Guests[0].Next(31).ReadInt();
         Assert.True(cycle > 0);
         TestGame.FramesUntil(() => !ModuleHost.RunState.HoldsLevelUpPause && !MyTime.paused);
         Assert.Null(ModuleHost.RunState.LevelUpOverlayText());

@@ -36,6 +36,19 @@ internal static class TestGame
         });
     }
 
+    /// <summary>Runs game frames until a packet with this id is received, skipping others; the reader is past the id.</summary>
+    public static NetReader NextPacket(System.Collections.Concurrent.ConcurrentQueue<byte[]> received, byte id)
+    {
+        NetReader found = null;
+        FramesUntil(() =>
+        {
+            while (found == null && received.TryDequeue(out var payload))
+                if (payload[0] == id) found = new NetReader(payload[1..]);
+            return found != null;
+        });
+        return found;
+    }
+
     /// <summary>Ends any session, lets its end reach the modules and goes back to the main menu.</summary>
     public static void Reset()
     {
@@ -88,5 +101,17 @@ internal static class TestGame
     {
         var menu = UnityEngine.Object.FindObjectOfType<Il2Cpp.CharacterMenu>();
         menu.OnSelectCharacter(System.Array.Find(menu.characterButtons, b => b.characterData.eCharacter == character));
+    }
+}
+
+/// <summary>A test in this process's game: its hand-driven guests leave and the game goes back to the main menu after it.</summary>
+public abstract class GameTest : IDisposable
+{
+    internal RawPeer[] Guests = Array.Empty<RawPeer>();
+
+    public void Dispose()
+    {
+        foreach (var guest in Guests) guest.Dispose();
+        TestGame.Reset();
     }
 }
