@@ -44,4 +44,21 @@ public sealed class ModTests : GameTest
         }
         finally { server.Stop(); }
     }
+
+    [Fact]
+    public void ControlCommandsRunOnTheMainThreadAndTimeOutWhenItDoesNotRun()
+    {
+        TestGame.FramesUntil(() => true);
+        using var client = new System.Net.Sockets.TcpClient("127.0.0.1", Modules.Control.GameControlModule.Port);
+        var stream = client.GetStream();
+        var writer = new System.IO.StreamWriter(stream) { AutoFlush = true, NewLine = "\n" };
+        var reader = new System.IO.StreamReader(stream);
+        writer.WriteLine("{\"id\":\"t\",\"cmd\":\"ping\"}");
+        // No frame runs, so the command waits for the main thread until it gives up.
+        var reply = reader.ReadLine();
+        Assert.Equal("{\"id\":\"t\",\"ok\":false,\"error\":\"TimeoutException: command 'ping' did not complete on the main thread within 15000 ms\"}", reply);
+        var answered = System.Threading.Tasks.Task.Run(() => { writer.WriteLine("{\"id\":\"u\",\"cmd\":\"ping\"}"); return reader.ReadLine(); });
+        TestGame.FramesUntil(() => answered.IsCompleted);
+        Assert.Equal("{\"id\":\"u\",\"ok\":true,\"result\":{\"pong\":true}}", answered.Result);
+    }
 }
