@@ -43,13 +43,20 @@ public sealed class PlayerStateTests : GameTest
             Assert.Equal((9f, 0.5f, 9f, (int)EPickup.Gold, 6), (dropped.ReadFloat(), dropped.ReadFloat(), dropped.ReadFloat(), dropped.ReadInt(), dropped.ReadInt()));
         }
         Guests[1].Send(new Multibonk.Modules.Pickups.PickupConsumedPacket(id));
-        Guests[0].Send(new Multibonk.Modules.Pickups.PickupConsumedPacket(id));
         foreach (var guest in Guests)
         {
             var taken = guest.Next(12);
             Assert.Equal((id, 3), (taken.ReadString(), taken.ReadUShort()));
         }
         TestGame.FramesUntil(() => pickup == null);
+
+        // A late claim for the taken pickup is dropped; the same guest's next claim is granted.
+        PickupManager.Instance.SpawnPickup(EPickup.Gold, new Vector3(4f, 0f, 4f), 6, false, 0f);
+        string next = Guests[0].Next(11).ReadString();
+        Guests[0].Send(new Multibonk.Modules.Pickups.PickupConsumedPacket(id));
+        Guests[0].Send(new Multibonk.Modules.Pickups.PickupConsumedPacket(next));
+        var granted = Guests[0].Next(12);
+        Assert.Equal((next, 2), (granted.ReadString(), granted.ReadUShort()));
     }
 
     [Fact]
