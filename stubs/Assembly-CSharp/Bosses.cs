@@ -24,6 +24,14 @@ namespace Il2Cpp
             return true;
         }
 
+        /// <summary>A listed boss counts as defeated the moment it dies.</summary>
+        public void BossDied(Enemy boss)
+        {
+            if (bossEnemies == null || !bossEnemies.Remove(boss)) return;
+            numBossesDefeated++;
+            if (bossEnemies.Count == 0 && portal != null) portal.SetActive(true);
+        }
+
         private void Update()
         {
             if (!activated || bossEnemies == null || bossEnemies.Count == 0) return;

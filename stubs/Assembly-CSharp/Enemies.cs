@@ -165,6 +165,7 @@ namespace Il2CppAssets.Scripts.Actors.Enemies
             AchievementTracker.OnEnemyDied(this);
             EnemyManager.Instance?.OnEnemyDied(this);
             if (challenge != null) challenge.EnemyDied(this);
+            if (IsStageBoss()) foreach (var spawner in FindObjectsOfType<Il2Cpp.InteractableBossSpawner>()) spawner.BossDied(this);
             var items = MyPlayer.Instance?.inventory.itemInventory.items;
             if (items != null) foreach (var item in items.Values.ToArray()) item.OnEnemyDied(this);
             _releaseAt = Time.time + DeathSeconds;
