@@ -43,16 +43,44 @@ public sealed class StageJobTests
         B.WaitFor(s => s.GetProperty("isFinalBossStage").GetBoolean() && s.GetProperty("localGameplayReady").GetBoolean());
         A.Act("kill_enemies");
         A.Run("interact", new { target = "final_boss" });
-        var fight = A.WaitFor(s => s.GetProperty("finalFight").GetProperty("phase").GetInt32() == 1).GetProperty("finalFight");
-        Assert.True(fight.GetProperty("invulnerable").GetBoolean());
-        B.WaitFor(s => s.GetProperty("finalFight") is var f && f.GetProperty("phase").GetInt32() == 1 && f.GetProperty("invulnerable").GetBoolean());
-        foreach (var pylon in fight.GetProperty("pylons").EnumerateArray().Where(p => p.GetProperty("selected").GetBoolean()))
+        // Each phase shields the boss until its lit pylons are charged: A stands on one and B on the other.
+        void BreakShield(int phase)
         {
-            A.Run("teleport", new { x = pylon.GetProperty("x").GetSingle(), y = 0, z = pylon.GetProperty("z").GetSingle() });
-            A.WaitFor(s => s.GetProperty("finalFight").GetProperty("pylons")[pylon.GetProperty("i").GetInt32()].GetProperty("completed").GetBoolean());
+            Func<JsonElement, bool> shielded = s => s.GetProperty("finalFight") is var f && f.GetProperty("phase").GetInt32() == phase && f.GetProperty("invulnerable").GetBoolean();
+            var fight = A.WaitFor(shielded).GetProperty("finalFight");
+            B.WaitFor(shielded);
+            var players = new[] { A, B };
+            int n = 0;
+            foreach (var pylon in fight.GetProperty("pylons").EnumerateArray().Where(p => p.GetProperty("selected").GetBoolean()))
+                players[n++ % 2].Run("teleport", new { x = pylon.GetProperty("x").GetSingle(), y = 0, z = pylon.GetProperty("z").GetSingle() });
+            A.WaitFor(s => !s.GetProperty("finalFight").GetProperty("invulnerable").GetBoolean());
+            B.WaitFor(s => !s.GetProperty("finalFight").GetProperty("invulnerable").GetBoolean());
         }
-        A.WaitFor(s => !s.GetProperty("finalFight").GetProperty("invulnerable").GetBoolean());
-        B.WaitFor(s => !s.GetProperty("finalFight").GetProperty("invulnerable").GetBoolean());
+        BreakShield(1);
+
+        // The host beats the boss through its other phases; the players' weapons land the last hit.
+        JsonElement Boss() => A.Status().GetProperty("bossHealth").GetProperty("bosses")[0];
+        int bossId = Boss().GetProperty("hostId").GetInt32();
+        foreach (var (phase, left) in new[] { (2, 900f), (3, 400f) })
+        {
+            A.Act("native_boss_hit", new { hostId = bossId, amount = Boss().GetProperty("hp").GetSingle() - left });
+            BreakShield(phase);
+        }
+        // The hit leaves the boss one point of health; it is taken again when a weapon hit came between.
+        JsonElement boss;
+        do boss = Boss();
+        while (!A.Act("native_boss_hit", new { hostId = bossId, amount = boss.GetProperty("hp").GetSingle() - 1 }).GetProperty("ok").GetBoolean());
+        A.Run("teleport", new { x = boss.GetProperty("pos")[0].GetSingle(), y = 0, z = boss.GetProperty("pos")[2].GetSingle() });
+        A.WaitFor(s => s.GetProperty("finalFight").GetProperty("defeated").GetBoolean());
+
+        // The guest leaves through the ending portal the host sent it, and the run ends in victory on both.
+        var exit = B.WaitFor(s => s.GetProperty("finalPortals").GetArrayLength() == 1).GetProperty("finalPortals")[0];
+        B.Run("teleport", new { x = exit[0].GetSingle(), y = 0, z = exit[2].GetSingle() - 2 });
+        B.Run("interact", new { target = "final_portal" });
+        A.WaitFor(s => s.GetProperty("isGameOver").GetBoolean() && s.GetProperty("victoryVisible").GetBoolean());
+        B.WaitFor(s => s.GetProperty("isGameOver").GetBoolean() && s.GetProperty("victoryVisible").GetBoolean());
+        Assert.True(A.Logged("Ran server portal interaction on behalf of uuid=2."));
+        Assert.True(B.Logged("Replayed host stage transition through the local portal."));
     }
 
     [Fact]

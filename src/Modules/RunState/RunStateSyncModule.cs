@@ -525,9 +525,6 @@ public sealed class RunStateSyncModule : IModule
                 _clientBossSpawner = bossSpawner;
                 BindReplicatedBosses();
             }
-            // A final spawner counts as the start of the stage transition, which blocks a later
-            // portal request or transition packet.
-            if (pending.SpawnerType == 1) _stageTransitionStarted = true;
             _pendingBossSpawners.Remove(pending.Key);
             Log.Info($"[RunState] Replayed host boss-spawner activation {pending.Key}.");
         }
@@ -616,7 +613,6 @@ public sealed class RunStateSyncModule : IModule
         if (!Net.InSession || !ModuleHost.Session.LocalGameplayReady ||
             !Net.IsHost || AllowNetworkInteraction ||
             !TryGetPosition(spawner, out var position)) return;
-        if (spawnerType == 1) _stageTransitionStarted = true;
         _usedBossSpawners.Add(new PendingBossSpawner(position!.Value, spawnerType, 0f).Key);
         // Only regular spawners get state tracking and re-sending; the final spawner is broadcast
         // once.
