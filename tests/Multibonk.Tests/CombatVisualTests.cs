@@ -5,6 +5,7 @@ using System.Text.Json;
 using Il2Cpp;
 using Il2CppAssets.Scripts.Actors.Player;
 using Il2CppAssets.Scripts.Inventory__Items__Pickups.Weapons;
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Multibonk.Modules;
 using Multibonk.Modules.CombatVisuals;
 using Multibonk.Net;
@@ -71,6 +72,34 @@ public sealed class CombatVisualTests : GameTest
         OwnedEffectCapture.Taken(Effect());
         OwnedEffectCapture.Exit(foreign, null);
         Assert.Equal(1, Diagnostic("detachedProjectiles"));
+    }
+
+    [Fact]
+    public void LiveParticlesAreCapturedUpToTheRendererLimitAndPlacedOnTheCopy()
+    {
+        ParticleSystem Root(float x)
+        {
+            var root = new GameObject("Soul");
+            root.transform.position = new Vector3(x, 0f, 0f);
+            root.AddComponent<MeshRenderer>();
+            return root.AddComponent<ParticleSystem>();
+        }
+        var source = Root(0f);
+        source.rate = 20f;
+        source.Play();
+        source.Simulate(1f, false, true, true);
+        var live = new Il2CppStructArray<ParticleSystem.Particle>(source.particleCount);
+        Assert.True(source.GetParticles(live, live.Length) > CosmeticSnapshot.MaxParticlesPerRenderer);
+        var state = Assert.Single(RendererSnapshot.Capture(source.gameObject, 4096, out _, out _));
+        Assert.Equal(64, state.Flags & 64);
+        Assert.Equal(CosmeticSnapshot.MaxParticlesPerRenderer, state.Particles.Count);
+
+        var copy = Root(10f);
+        RendererSnapshot.Apply(copy.gameObject, new List<CosmeticSnapshot.RendererState> { state }, new HashSet<ushort>(), new HashSet<int>(), new Dictionary<ushort, bool>());
+        var placed = new Il2CppStructArray<ParticleSystem.Particle>(live.Length);
+        Assert.Equal(CosmeticSnapshot.MaxParticlesPerRenderer, copy.GetParticles(placed, live.Length));
+        for (int i = 0; i < CosmeticSnapshot.MaxParticlesPerRenderer; i++)
+            Assert.True(Vector3.Distance(live[i * (live.Length - 1) / (CosmeticSnapshot.MaxParticlesPerRenderer - 1)].m_Position, placed[i].m_Position) < 1e-4f);
     }
 
     [Fact]

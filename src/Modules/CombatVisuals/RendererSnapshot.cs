@@ -19,6 +19,7 @@ internal static class RendererSnapshot
         omitted = 0;
         List<CosmeticSnapshot.RendererState> states = new List<CosmeticSnapshot.RendererState>();
         var renderers = root.GetComponentsInChildren<Renderer>(true);
+        int particlesLeft = CosmeticSnapshot.MaxParticlesPerEntry;
         for (int i = 0; i < renderers.Length; i++) {
             var renderer = renderers[i];
             if (renderer == null || !renderer.enabled || !renderer.gameObject.activeInHierarchy) continue;
@@ -134,6 +135,8 @@ internal static class RendererSnapshot
                 if (particles.isPaused) state.Flags |= 8;
                 state.ParticleTime = particles.time;
                 state.ParticleSeed = (int)particles.randomSeed;
+                CaptureParticles(root.transform, particles, state,
+                    Math.Min(CosmeticSnapshot.MaxParticlesPerRenderer, particlesLeft));
             }
 
             // A state that fails Valid or would push the total past budget is dropped, not
@@ -144,6 +147,7 @@ internal static class RendererSnapshot
             }
             states.Add(state);
             bytes += state.WireSize;
+            particlesLeft -= state.Particles.Count;
         }
         return states;
     }
