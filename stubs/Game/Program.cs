@@ -33,9 +33,13 @@ namespace StandIn
             string shown = null;
             var clock = Stopwatch.StartNew();
             long frames = 0;
+            var previous = TimeSpan.Zero;
             while (!stop.IsSet)
             {
-                Engine.Update(FrameSeconds);
+                // As in the engine, a frame advances the clocks by the real time since the previous one, so frames lost to a stall are not replayed.
+                var start = clock.Elapsed;
+                Engine.Update((float)(start - previous).TotalSeconds);
+                previous = start;
                 Call(mod.OnUpdate);
                 Engine.LateUpdate();
                 Call(mod.OnLateUpdate);
@@ -47,7 +51,7 @@ namespace StandIn
                     Console.WriteLine($"[GUI] {shown}");
                 }
                 frames++;
-                var wait = TimeSpan.FromSeconds(frames * FrameSeconds) - clock.Elapsed;
+                var wait = start + TimeSpan.FromSeconds(FrameSeconds) - clock.Elapsed;
                 if (wait > TimeSpan.Zero) stop.Wait(wait);
             }
 
