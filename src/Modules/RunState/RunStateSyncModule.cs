@@ -113,9 +113,9 @@ public sealed class RunStateSyncModule : IModule
 
     public void OnSessionEnd()
     {
-        // A client left waiting for a resume when the session ends would stay paused, so it is
-        // unpaused here.
-        if (_levelUpWaitingForResume)
+        // A player that made its choice and waits, a client for the host's resume or the host for
+        // the others, would stay paused when the session ends, so it is unpaused here.
+        if (_levelUpWaitingForResume || _levelUpLocalChoiceReported)
         {
             try { if (Il2CppAssets.Scripts.Utility.MyTime.paused) Il2CppAssets.Scripts.Utility.MyTime.Unpause(); }
             catch { }
