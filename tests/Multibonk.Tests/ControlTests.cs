@@ -28,6 +28,12 @@ public sealed class ControlTests : IDisposable
         var reply = _game.Line("{\"cmd\":\"ping\"}");
         Assert.Equal("", reply.GetProperty("id").GetString());
         Assert.True(reply.GetProperty("ok").GetBoolean());
+
+        // A stat past a float's range is left out of status, and status still answers.
+        _game.Run("start_run", new { character = "Warrior" });
+        _game.WaitFor(s => s.GetProperty("localGameplayReady").GetBoolean() || s.GetProperty("isPlaying").GetBoolean());
+        _game.Act("xp_bonus", new { amount = 1e39 });
+        Assert.False(_game.Status().GetProperty("stats").TryGetProperty("EXPERIENCE", out _));
     }
 
     [Fact]

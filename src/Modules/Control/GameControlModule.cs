@@ -418,7 +418,7 @@ public sealed class GameControlModule : IModule
         Append(sb, "itemCount", (invFull?.itemInventory?.items?.Count ?? -1).ToString(CultureInfo.InvariantCulture));
         Append(sb, "purchaseFixture", DescribePurchaseFixture());
         var statsObj = new Dictionary<string, float>();
-        if (invFull?.playerStats?.stats != null) { var e = invFull.playerStats.stats.GetEnumerator(); while (e.MoveNext()) statsObj[e.Current.Key.ToString()] = e.Current.Value; }
+        if (invFull?.playerStats?.stats != null) { var e = invFull.playerStats.stats.GetEnumerator(); while (e.MoveNext()) if (float.IsFinite(e.Current.Value)) statsObj[e.Current.Key.ToString()] = e.Current.Value; }
         var weaponsList = new List<string>();
         if (invFull?.weaponInventory?.weapons != null) { var e = invFull.weaponInventory.weapons.GetEnumerator(); while (e.MoveNext()) weaponsList.Add(e.Current.Key.ToString()); }
         Append(sb, "weapons", JsonSerializer.Serialize(weaponsList));
