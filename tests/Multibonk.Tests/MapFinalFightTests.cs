@@ -97,6 +97,7 @@ public sealed class MapFinalFightTests : GameTest
         Assert.True(ledger.Accept(2, Receipt(1), 2, world, events));
         Assert.False(ledger.Accept(2, Receipt(1), 2, world, events));
         Assert.True(ledger.Accept(3, Receipt(1), 2, world, events));
+        Assert.True(ledger.Accept(4, new FinalWeaponReceipt { World = world, Epoch = 2, Event = 1, Phase = 1, Total = 9, Active = 1, Selected = 8 }, 2, world, events));
         Assert.Throws<ArgumentException>(() => ledger.Accept(2, new FinalWeaponReceipt { World = world, Epoch = 2, Event = 1, Total = 1, Active = 2 }, 2, world, events));
     }
 }

@@ -188,8 +188,7 @@ internal sealed class FinalWeaponReceipt : IPacket
         if (!World.FinalStage || World.Stage < 0 || World.Stage > 64 ||
             Epoch <= 0 || Event < 1 || Event > 64 || Phase < 0 || Phase > 3 ||
             Total < 1 || Total > 32 || Active < 0 ||
-            Active > Total || Selected < -1 || Selected > 30 ||
-            Selected == 8)
+            Active > Total || Selected < -1 || Selected > 30)
             throw new ArgumentException("Invalid native final weapon receipt.");
     }
 
