@@ -110,7 +110,7 @@ public sealed class TimeSyncModule : IModule
             // A positive duration sets a timed scale. Zero duration with a scale near 1 resets.
             // Any other zero-duration scale uses the same 120 s cap the sender clamps to.
             if (duration > 0f) MyTime.SetTimeScale(scale, duration);
-            else if (scale >= 0.999f) MyTime.ResetTimeScale();
+            else if (Mathf.Abs(scale - 1f) < 0.001f) MyTime.ResetTimeScale();
             else MyTime.SetTimeScale(scale, 120f);
         }
         catch (Exception exception)
