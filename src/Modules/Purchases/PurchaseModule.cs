@@ -158,7 +158,7 @@ public sealed class PurchaseModule : IModule
             // refund.
             if(local.Kind==0 && !local.Receipt.Consumed)Finish(local,2);
         }
-        catch(Exception e){Finish(local,2);Log.Warn("[Purchase] Native action uncertain; no refund/retry: "+e.Message);}
+        catch(Exception e){Finish(local,2);if(local.Kind==1)crafts.Remove(local.Microwave!.Pointer);Log.Warn("[Purchase] Native action uncertain; no refund/retry: "+e.Message);}
         finally{replaying=oldReplay;charge=oldCharge;chargeOwner=oldOwner;}
     }
     /// <summary>
