@@ -33,6 +33,9 @@ public sealed class RunStateTests : GameTest
 
         host.Send(new TimeScalePacket(0.5f, 3f));
         TestGame.FramesUntil(() => MyTime.timeScale == 0.5f);
+        // A speed-up without a duration is applied, not taken for a reset.
+        host.Send(new TimeScalePacket(2f, 0f));
+        TestGame.FramesUntil(() => MyTime.timeScale == 2f);
     }
 
     [Fact]
@@ -66,6 +69,16 @@ public sealed class RunStateTests : GameTest
         Assert.True(cycle > 0);
         TestGame.FramesUntil(() => !ModuleHost.RunState.HoldsLevelUpPause && !MyTime.paused);
         Assert.Null(ModuleHost.RunState.LevelUpOverlayText());
+
+        // The host has chosen and holds the pause for the guest when the session ends: the game runs again.
+        var screen = Object.FindObjectOfType<LevelupScreen>();
+        screen.ShowLevelupScreen();
+        Guests[0].Send(new LevelupStartedPacket());
+        TestGame.FramesUntil(() => ModuleHost.RunState.HoldsLevelUpPause);
+        screen.CloseLevelupScreen();
+        TestGame.FramesUntil(() => ModuleHost.RunState.LevelUpOverlayText() != null && MyTime.paused);
+        Net.Net.StopAll();
+        TestGame.FramesUntil(() => !MyTime.paused);
     }
 
     private static void MyPlayerAt(Vector3 position) => Il2CppAssets.Scripts.Actors.Player.MyPlayer.Instance.transform.position = position;
