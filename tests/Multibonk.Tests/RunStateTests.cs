@@ -71,10 +71,10 @@ public sealed class RunStateTests : GameTest
         Assert.Null(ModuleHost.RunState.LevelUpOverlayText());
 
         // The host has chosen and holds the pause for the guest when the session ends: the game runs again.
-        var screen = Object.FindObjectOfType<LevelupScreen>();
-        screen.ShowLevelupScreen();
         Guests[0].Send(new LevelupStartedPacket());
         TestGame.FramesUntil(() => ModuleHost.RunState.HoldsLevelUpPause);
+        var screen = Object.FindObjectOfType<LevelupScreen>();
+        screen.ShowLevelupScreen();
         screen.CloseLevelupScreen();
         TestGame.FramesUntil(() => ModuleHost.RunState.LevelUpOverlayText() != null && MyTime.paused);
         Net.Net.StopAll();

@@ -113,9 +113,10 @@ public sealed class RunStateSyncModule : IModule
 
     public void OnSessionEnd()
     {
-        // A player that made its choice and waits, a client for the host's resume or the host for
-        // the others, would stay paused when the session ends, so it is unpaused here.
-        if (_levelUpWaitingForResume || _levelUpLocalChoiceReported)
+        // A client waiting for a resume, or a host waiting for other players (its own choice made or
+        // never opened), would stay paused when the session ends, so it is unpaused here.
+        if (_levelUpWaitingForResume || (_levelUpPendingPlayers.Count > 0 &&
+            !_levelUpPendingPlayers.Contains(Multibonk.Modules.Session.SessionModule.HostUuid)))
         {
             try { if (Il2CppAssets.Scripts.Utility.MyTime.paused) Il2CppAssets.Scripts.Utility.MyTime.Unpause(); }
             catch { }

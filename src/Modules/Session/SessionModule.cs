@@ -22,7 +22,7 @@ public sealed class SessionModule : IModule
     public const int ModVersion = 1;
     /// <summary>A stage that has not started playing this long after it began loading is reported.</summary>
     private const float StageLoadWatchdogSeconds = 60f;
-    private const ushort HostUuid = 1;
+    internal const ushort HostUuid = 1;
 
     private readonly LobbyPlayerRegistry _registry = new LobbyPlayerRegistry();
     private readonly HashSet<ushort> _loaded = new HashSet<ushort>();
