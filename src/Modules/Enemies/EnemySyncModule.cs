@@ -991,7 +991,7 @@ public sealed class EnemySyncModule : IModule
             var e = kv.Value;
             if (!IsLive(e) || !e.IsBoss()) continue;
             var p = e.transform.position;
-            bosses.Add(new { hostId = kv.Key, ptr = ((System.IntPtr)e.Pointer).ToInt64(),
+            bosses.Add(new { hostId = kv.Key, ptr = e.Pointer.ToInt64(),
                 enemyName = e.enemyData != null ? e.enemyData.enemyName.ToString() : e.name, hp = e.hp, maxHp = e.maxHp, pos = new float[] { p.x, p.y, p.z } });
         }
         var popups = new List<object>();
@@ -1005,7 +1005,7 @@ public sealed class EnemySyncModule : IModule
             else _clientEnemyHostIdByHash.TryGetValue(enemy.GetHashCode(), out hostId);
             popups.Add(new {
                 hostId,
-                enemyPtr = ((IntPtr)enemy.Pointer).ToInt64(),
+                enemyPtr = enemy.Pointer.ToInt64(),
                 hp = enemy.hp,
                 maxHp = enemy.maxHp,
                 text = f.t_hp != null ? f.t_hp.text : null,

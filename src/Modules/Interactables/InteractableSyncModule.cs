@@ -440,7 +440,7 @@ namespace Multibonk.Modules.Interactables
         {
             foreach (var component in Resources.FindObjectsOfTypeAll<T>())
             {
-                if ((UnityEngine.Object)component == null) continue;
+                if (component == null) continue;
                 bool sceneObject = component.gameObject.scene.IsValid();
                 // Prefab mode keeps only assets that have no valid scene. Scene mode keeps only
                 // active objects in the active scene, so leftovers from other scenes and disabled
