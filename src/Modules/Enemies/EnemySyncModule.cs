@@ -707,8 +707,7 @@ public sealed class EnemySyncModule : IModule
             // Health is re-broadcast, so clients' replicas match the staged health.
             if (i<near) { e.maxHp = kills?5:1_000_000; e.hp=e.maxHp; BroadcastHostHealth(e); }
         }
-        var result = new { staged = near, parked = targets.Count-near, kind = kills ? "native on-kill targets" : "durable native visual target" };
-        return result;
+        return new { staged = near, parked = targets.Count-near, kind = kills ? "native on-kill targets" : "durable native visual target" };
     }
     public object DescribeRemoteHitMotion()
     {
