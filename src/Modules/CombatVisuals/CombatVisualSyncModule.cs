@@ -143,7 +143,7 @@ public sealed class CombatVisualSyncModule : IModule
         // is downed.
         if (!Multibonk.Net.Net.InSession || !ModuleHost.Session.LocalGameplayReady || source == null
             || ModuleHost.Session.GetPlayer(ModuleHost.Session.LocalUuid)?.IsParticipant != true
-            || !source.activeInHierarchy || _detached.Count >= 64 || PlayerStateSyncModule.LocalIsDowned) return;
+            || !source.activeInHierarchy || _detached.Count >= MaxEntries || PlayerStateSyncModule.LocalIsDowned) return;
         // These component types are already collected by Tick's own scans. Admitting them here as
         // well would send the same object twice under a different id.
         if (source.GetComponent<ProjectileBase>() != null || source.GetComponent<WeaponAttack>() != null

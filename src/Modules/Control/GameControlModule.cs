@@ -61,7 +61,7 @@ public sealed class GameControlModule : IModule
     /// + 7.
     /// </summary>
     public const int BasePort = 25580;
-    public static int Port { get; private set; } = 25580;
+    public static int Port { get; private set; } = BasePort;
     /// <summary>
     /// Longest time a socket thread waits for one command to finish on the main thread before it
     /// replies with a timeout error.

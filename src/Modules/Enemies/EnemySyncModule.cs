@@ -60,7 +60,7 @@ public sealed class EnemySyncModule : IModule
     {
         // Timeline of host positions plus the latest yaw for one replica.
         public float Yaw;
-        public readonly PositionTimeline Positions = new(4f);
+        public readonly PositionTimeline Positions = new(TransformSnapDistance);
 
         public EnemyTransformTarget(Vector3 position, float yaw) => Add(position, yaw);
 
