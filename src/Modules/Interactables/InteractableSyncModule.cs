@@ -75,7 +75,7 @@ namespace Multibonk.Modules.Interactables
             // then.
             _remoteChallenges[shrine.Pointer] = remote;
             bool accepted;
-            try { ApplyingNetworkInteraction = true; accepted = interact.Invoke(target, null) is true and bool; }
+            try { ApplyingNetworkInteraction = true; accepted = interact.Invoke(target, null) is true; }
             catch (Exception e)
             {
                 // A throw counts as accepted: the native call may already have started the
@@ -824,7 +824,7 @@ namespace Multibonk.Modules.Interactables
                         _invokingChest = chestComponent.GetInstanceID();
                         _invokingChestClosed = false;
                     }
-                    success = interactMethod.Invoke(target, null) is true and bool;
+                    success = interactMethod.Invoke(target, null) is true;
                 }
             }
             catch (Exception e)

@@ -1024,7 +1024,7 @@ public sealed class RunStateSyncModule : IModule
     /// Outside a session level-ups always run. In a session they are refused once the run is
     /// finishing or over.
     /// </summary>
-    internal bool LevelUpAllowed => !Net.InSession || (_finishingRun is false && Il2Cpp.GameManager.Instance is { isGameOver: false });
+    internal bool LevelUpAllowed => !Net.InSession || (!_finishingRun && Il2Cpp.GameManager.Instance is { isGameOver: false });
 
     private void CancelLevelUpsForRunEnd()
     {
@@ -1057,7 +1057,7 @@ public sealed class RunStateSyncModule : IModule
         // portal flag is set, and this client is on the final boss stage of the same seed and
         // stage index. The rotation must also have a finite, non-zero squared length. A squared
         // length under 1e-6 would make the renormalisation below divide by nearly zero.
-        if (reader.Remaining != 0 || proof != 1 || hasPortal != true ||
+        if (reader.Remaining != 0 || proof != 1 || !hasPortal ||
             !Il2CppAssets.Scripts.Managers.MapController.IsFinalBossStage() || seed != ModuleHost.Session.RunSeed ||
             stage != Il2CppAssets.Scripts.Managers.MapController.GetStageIndex() ||
             !IsValidPosition(position) || float.IsNaN(magnitude) || float.IsInfinity(magnitude) || magnitude < 1e-6f) return;
